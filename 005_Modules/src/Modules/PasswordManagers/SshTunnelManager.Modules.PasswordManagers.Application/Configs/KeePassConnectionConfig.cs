@@ -1,0 +1,3 @@
+namespace SshTunnelManager.Modules.PasswordManagers.Application.Configs;
+
+public sealed record KeePassConnectionConfig(string KdbxFilePath);

@@ -1,0 +1,3 @@
+namespace SshTunnelManager.Modules.PasswordManagers.Contracts;
+
+public sealed record ExternalSecretRef(ProviderName ProviderName, string Reference, string DisplayLabel);

@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Modules.PasswordManagers.Contracts;
+
+public sealed record PasswordManagerConnectionSummary(
+    Guid Id,
+    ProviderName ProviderName,
+    string DisplayName);

@@ -1,0 +1,3 @@
+namespace SshTunnelManager.Modules.PasswordManagers.Contracts;
+
+public sealed record PasswordManagerEntry(string EntryReference, string DisplayLabel);

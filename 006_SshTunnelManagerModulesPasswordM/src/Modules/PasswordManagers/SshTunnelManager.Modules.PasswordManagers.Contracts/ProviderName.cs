@@ -1,0 +1,7 @@
+namespace SshTunnelManager.Modules.PasswordManagers.Contracts;
+
+public enum ProviderName
+{
+    KeePass,
+    Bitwarden
+}

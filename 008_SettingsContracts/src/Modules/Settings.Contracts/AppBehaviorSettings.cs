@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Modules.Settings.Contracts;
+
+public sealed record AppBehaviorSettings(
+    bool IsMinimizeToTrayOnClose,
+    bool IsStartMinimized,
+    bool IsAutoCheckForUpdates);

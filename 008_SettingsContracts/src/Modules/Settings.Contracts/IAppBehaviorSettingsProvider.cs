@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Modules.Settings.Contracts;
+
+public interface IAppBehaviorSettingsProvider
+{
+    Task<AppBehaviorSettings> GetAsync(CancellationToken cancellationToken);
+}

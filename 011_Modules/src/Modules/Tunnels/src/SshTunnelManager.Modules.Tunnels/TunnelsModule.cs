@@ -1,0 +1,43 @@
+using Microsoft.Extensions.DependencyInjection;
+using SshTunnelManager.Modules.SshHosts.Contracts;
+using SshTunnelManager.Modules.Tunnels.Application.Abstractions;
+using SshTunnelManager.Modules.Tunnels.Application.Interactors;
+using SshTunnelManager.Modules.Tunnels.Domain.Repositories;
+using SshTunnelManager.Modules.Tunnels.Infrastructure.Persistence.Repositories;
+using SshTunnelManager.Modules.Tunnels.Infrastructure.Services;
+using SshTunnelManager.Modules.Tunnels.Infrastructure.SshHosts;
+using SshTunnelManager.Modules.Tunnels.UI.Tray;
+using SshTunnelManager.Modules.Tunnels.UI.ViewModels;
+using SshTunnelManager.Modules.Tunnels.UI.Views;
+using SshTunnelManager.Shared.Modularity;
+using SshTunnelManager.Shared.Persistence;
+using SshTunnelManager.Shared.UI;
+
+namespace SshTunnelManager.Modules.Tunnels;
+
+public sealed class TunnelsModule : IModule
+{
+    public void RegisterServices(IServiceCollection services)
+    {
+        services.AddSingleton<ITunnelRepository>(_ => new JsonTunnelRepository(AppPaths.TunnelsFilePath));
+        services.AddSingleton<ITunnelListPreferencesRepository>(_ => new JsonTunnelListPreferencesRepository(AppPaths.TunnelListPreferencesFilePath));
+        services.AddSingleton<TunnelsInteractor>();
+        services.AddSingleton<ISshTunnelService, SshTunnelService>();
+        services.AddSingleton<ISshHostUsageProvider, SshHostUsageAdapter>();
+    }
+
+    public void RegisterViews(IServiceCollection services)
+    {
+        services.AddTransient<TunnelsViewModel>();
+        services.AddTransient<ReactiveUI.Binding.IViewFor<TunnelsViewModel>, TunnelsView>();
+        services.AddTransient<ReactiveUI.Binding.IViewFor<TunnelEditViewModel>, TunnelEditView>();
+    }
+
+    public IEnumerable<MenuEntry> GetMenuEntries() =>
+    [
+        new MenuEntry("Tunnels", "Icon.RouteLine", typeof(TunnelsViewModel))
+    ];
+
+    public ITrayContributor? GetTrayContributor(IServiceProvider serviceProvider) =>
+        new TunnelsTrayContributor(serviceProvider.GetRequiredService<TunnelsInteractor>());
+}

@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Shared.UI.Dialogs;
+
+public sealed record ConfirmationRequest(
+	string Title,
+	string Message,
+	bool IsDestructive = false);

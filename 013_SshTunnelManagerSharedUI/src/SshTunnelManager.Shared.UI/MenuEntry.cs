@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Shared.UI;
+
+public record MenuEntry(
+	string Title,
+	string Icon,
+	Type ViewModelType);

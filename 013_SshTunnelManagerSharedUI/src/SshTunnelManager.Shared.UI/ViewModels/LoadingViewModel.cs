@@ -1,0 +1,6 @@
+namespace SshTunnelManager.Shared.UI.ViewModels;
+
+public class LoadingViewModel(string message)
+{
+    public string Message { get; } = message;
+}
