@@ -106,7 +106,7 @@ public class App : Application
             var openDownloadPage = await dialogService.Confirm.Handle(new ConfirmationRequest(
                 "Update available",
                 $"Version {result.LatestVersion} is available (you have {result.CurrentVersion}). Open the download page now?",
-                IsDangerous: false)).ToTask();
+                IsDestructive: false)).ToTask();
             if (openDownloadPage)
             {
                 await dialogService.OpenUrl.Handle(new Uri(result.DownloadUrl)).ToTask();

@@ -1,11 +1,11 @@
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
+using System.Reactive.Linq;
 
 namespace SshTunnelManager.Shared.UI.Dialogs;
 
 public partial class ConfirmDialogWindow : ReactiveWindow<ConfirmDialogViewModel>
 {
-    private ConfirmDialogWindow()
+    public ConfirmDialogWindow()
     {
         InitializeComponent();
     }

@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
+using System.Reactive.Linq;
 
 namespace SshTunnelManager.Shared.UI.Dialogs;
 

@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 
 namespace SshTunnelManager.Shared.Persistence;
 
-public class AtomicJsonFileStore<T>(string filePath, Func<T> createDefault, Action<string, Exception> onCorrupt)
+public class AtomicJsonFileStore<T>(string filePath, Func<T> createDefault, Action<string, Exception>? onCorrupt = null)
     where T : class
 {
     private readonly string _filePath = filePath;
     private readonly Func<T> _createDefault = createDefault;
-    private readonly Action<string, Exception> _onCorrupt = onCorrupt;
+    private readonly Action<string, Exception>? _onCorrupt = onCorrupt;
     private readonly SemaphoreSlim _semaphoreSlim = new(1, 1);
 
     public async Task<T> ReadAsync(CancellationToken cancellationToken)

@@ -105,13 +105,13 @@ public sealed class SshHostsViewModel: ViewModelBase, IRoutableViewModel, IActiv
             await _dialogService.Confirm.Handle(new ConfirmationRequest(
                 Title: "Cannot delete SSH host",
                 Message: $"'{name}' is used by: {string.Join(", ", usages)}. Change them first.",
-                IsDangerous: false)).ToTask();
+                IsDestructive: false)).ToTask();
             return;
         }
         var confirmed = await _dialogService.Confirm.Handle(new ConfirmationRequest(
             Title: "Delete SSH host",
             Message: $"Delete '{name}'? This cannot be undone.",
-            IsDangerous: true)).ToTask();
+            IsDestructive: true)).ToTask();
         if (!confirmed) return;
         
         await _sshHostsInteractor.DeleteAsync(id, CancellationToken.None);

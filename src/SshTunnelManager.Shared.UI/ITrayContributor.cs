@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace SshTunnelManager.Shared.UI;
+
+public interface ITrayContributor
+{
+    NativeMenuItem BuildMenuItem();
+}

@@ -1,0 +1,15 @@
+using Microsoft.Extensions.DependencyInjection;
+using SshTunnelManager.Shared.UI;
+
+namespace SshTunnelManager.Shared.Modularity;
+
+public interface IModule
+{
+    void RegisterServices(IServiceCollection services);
+
+    void RegisterViews(IServiceCollection services);
+
+    IEnumerable<MenuEntry> GetMenuEntries() => [];
+
+    ITrayContributor? GetTrayContributor(IServiceProvider serviceProvider) => null;
+}
