@@ -43,6 +43,8 @@ public sealed record LimitUsage(
     int? Max)
 {
     public bool IsReached => Count >= Max;
+
+    public bool IsLimited => Max is not null;
 }
 
 public interface ILicenseStatusProvider

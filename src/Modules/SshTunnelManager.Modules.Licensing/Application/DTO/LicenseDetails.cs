@@ -21,7 +21,7 @@ public sealed record LicenseDetails(
     /// <summary>Explanation for a license that is not effective.</summary>
     string? Message)
 {
-    public static LicenseDetails None { get; } = new(LicenseState.NotLicensed, null, null, null, null, null, null, null);
+    public static LicenseDetails None { get; } = new(LicenseState.Unlicensed, null, null, null, null, null, null, null);
 
     public LicenseStatus ToStatus() => new(State, Plan, SubscriptionEndsAt);
 }

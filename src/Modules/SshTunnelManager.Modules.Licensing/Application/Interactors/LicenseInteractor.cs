@@ -193,7 +193,7 @@ public sealed class LicenseInteractor : ILicenseStatusProvider
         {
             return LicenseDetails.None with
             {
-                State = LicenseState.Invalid,
+                State = LicenseState.Inactive,
                 MaskedKey = license.Key.Masked,
                 LastValidatedAt = license.LastValidatedAt,
                 Message = license.RejectionMessage ?? "The license has to be activated again."
@@ -212,9 +212,9 @@ public sealed class LicenseInteractor : ILicenseStatusProvider
             LastValidatedAt = license.LastValidatedAt,
             Message = state switch
             {
-                LicenseState.SubscriptionExpired => "The subscription has ended. Renew it to keep using the full version.",
-                LicenseState.GracePeriodExceeded => "The license could not be confirmed online for too long. Connect to the internet and press Refresh.",
-                LicenseState.Invalid => "This license was activated on a different computer.",
+                LicenseState.Expired => "The subscription has ended. Renew it to keep using the full version.",
+                LicenseState.ValidationRequired => "The license could not be confirmed online for too long. Connect to the internet and press Refresh.",
+                LicenseState.Inactive => "This license was activated on a different computer.",
                 _ => null
             }
         };
@@ -223,7 +223,7 @@ public sealed class LicenseInteractor : ILicenseStatusProvider
     private bool IsAcceptableToken(LicenseKey licenseKey, string? token) =>
         token != null
         && _tokenVerifier.TryVerify(token, out var claims)
-        && claims.Evaluate(licenseKey, _clientIdentity.MachineId, _timeProvider.GetUtcNow()) == LicenseState.Licensed;
+        && claims.Evaluate(licenseKey, _clientIdentity.MachineId, _timeProvider.GetUtcNow()) == LicenseState.Active;
 
     private LicenseDetails Publish(StoredLicense license)
     {
@@ -247,7 +247,7 @@ public sealed class LicenseInteractor : ILicenseStatusProvider
         }
 
         var now = _timeProvider.GetUtcNow();
-        var dueForValidation = state != LicenseState.Licensed
+        var dueForValidation = state != LicenseState.Active
             || license.LastValidatedAt is not { } validatedAt
             || now - validatedAt >= _options.RevalidationInterval;
         if (!dueForValidation)

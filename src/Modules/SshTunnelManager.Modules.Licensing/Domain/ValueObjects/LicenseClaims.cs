@@ -18,7 +18,7 @@ public sealed record LicenseClaims(
         if (!string.Equals(LicenseKey, licenseKey.Value, StringComparison.Ordinal) ||
             !string.Equals(MachineId, machineId, StringComparison.Ordinal))
         {
-            return LicenseState.Invalid;
+            return LicenseState.Inactive;
         }
 
         if (SubscriptionEndsAt is { } subscriptionEndsAt && now > subscriptionEndsAt + ClockSkew)
@@ -28,11 +28,11 @@ public sealed record LicenseClaims(
 
         if (now < IssuedAt - ClockSkew)
         {
-            return LicenseState.ClockSuspect;
+            return LicenseState.ValidationRequired;
         }
 
         return now <= ValidUntil + ClockSkew
-            ? LicenseState.Valid
-            : LicenseState.ClockSuspect;
+            ? LicenseState.Active
+            : LicenseState.ValidationRequired;
     }
 }

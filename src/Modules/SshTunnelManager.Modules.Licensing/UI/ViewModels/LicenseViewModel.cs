@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using ReactiveUI.SourceGenerators;
 using SshTunnelManager.Modules.Licensing.Application.Interactors;
 using SshTunnelManager.Modules.Licensing.Contracts;
@@ -10,6 +9,9 @@ using SshTunnelManager.Shared.UI;
 using SshTunnelManager.Shared.UI.Dialogs;
 
 namespace SshTunnelManager.Modules.Licensing.UI.ViewModels;
+
+// Inside the namespace, so that its Subscribe is preferred over System.Reactive's in the global System namespace.
+using ReactiveUI.Primitives;
 
 public sealed partial class LicenseViewModel : ViewModelBase, ISettingsSection, IActivatableViewModel
 {
@@ -139,7 +141,7 @@ public sealed partial class LicenseViewModel : ViewModelBase, ISettingsSection, 
         {
             LicenseState.Active => "Active",
             LicenseState.Expired => "Expired",
-            LicenseState.RequiresValidation => "Needs online check",
+            LicenseState.ValidationRequired => "Needs online check",
             LicenseState.Inactive => "Inactive",
             _ => "Free version"
         };

@@ -1,0 +1,59 @@
+using System.Runtime.CompilerServices;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI;
+using SshTunnelManager.Shared.Modularity;
+using SshTunnelManager.Shared.Persistence;
+using SshTunnelManager.Shared.Security;
+using SshTunnelManager.Shared.System.Autostart;
+using SshTunnelManager.Shared.UI;
+using SshTunnelManager.Shared.UI.Dialogs;
+
+// The tests share the app's folders under one temp home.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SshTunnelManager.Tests;
+
+/// <summary>Builds the modules' services the way Program does, with the app's folders under a temp home.</summary>
+public static class TestHost
+{
+    public static readonly string Home = Directory.CreateTempSubdirectory("stm-home").FullName;
+
+    [ModuleInitializer]
+    internal static void UseTempHome()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+    }
+
+    public sealed class Screen : IScreen
+    {
+        public RoutingState Router { get; } = new();
+    }
+
+    public static ServiceProvider Build(IDictionary<string, string?> configuration, params IModule[] modules)
+    {
+        AppPaths.EnsureDirectoriesExist();
+        foreach (var file in Directory.GetFiles(AppPaths.AppDataDirectory, "*.json"))
+        {
+            File.Delete(file);
+        }
+
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(configuration).Build());
+        services.AddHttpClient();
+        services.AddSingleton<MainWindowAccessor>();
+        services.AddSingleton<DialogService>();
+        services.AddSingleton<ISecretStore>(_ => SecretStoreFactory.Create());
+        services.AddSingleton<IAutostartService>(_ => AutostartServiceFactory.Create());
+        services.AddSingleton<IScreen, Screen>();
+        foreach (var module in modules)
+        {
+            services.AddSingleton(module);
+            module.RegisterServices(services);
+            module.RegisterViews(services);
+        }
+
+        return services.BuildServiceProvider();
+    }
+}
