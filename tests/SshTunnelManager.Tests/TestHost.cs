@@ -56,4 +56,15 @@ public static class TestHost
 
         return services.BuildServiceProvider();
     }
+
+    /// <summary>Waits up to ten seconds for a condition that the code under test reaches asynchronously.</summary>
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var attempt = 0; attempt < 200 && !await condition(); attempt++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(await condition());
+    }
 }

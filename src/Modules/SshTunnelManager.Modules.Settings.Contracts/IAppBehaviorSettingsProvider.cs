@@ -2,5 +2,5 @@ namespace SshTunnelManager.Modules.Settings.Contracts;
 
 public interface IAppBehaviorSettingsProvider
 {
-    Task<AppBehaviorSettings> GetAsync(CancellationToken cancellationToken);
+    Task<AppBehaviorSettings> GetAsync(CancellationToken cancellationToken = default);
 }

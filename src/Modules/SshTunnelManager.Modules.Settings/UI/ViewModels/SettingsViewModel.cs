@@ -1,18 +1,20 @@
 using System.Collections.Generic;
-using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
+using ReactiveUI.SourceGenerators;
 using SshTunnelManager.Modules.Settings.Application.DTO;
 using SshTunnelManager.Modules.Settings.Application.Interactors;
 using SshTunnelManager.Modules.Settings.Domain.Entity;
 using SshTunnelManager.Shared.System.Autostart;
 using SshTunnelManager.Shared.UI;
 using System.Reactive.Threading.Tasks;
-using System.Reactive.Linq;
 using System.Linq;
 
 namespace SshTunnelManager.Modules.Settings.UI.ViewModels;
+
+// Inside the namespace, so that its Subscribe is preferred over System.Reactive's in the global System namespace.
+using ReactiveUI.Primitives;
 
 public partial class SettingsViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
 {
