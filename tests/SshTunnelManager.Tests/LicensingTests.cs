@@ -20,13 +20,8 @@ public sealed class LicensingTests
 {
     private readonly ECDsa _signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    private ServiceProvider Build(string serverUrl) => TestHost.Build(new Dictionary<string, string?>
-    {
-        ["Licensing:ServerBaseUrl"] = serverUrl,
-        ["Licensing:TokenPublicKeyPem"] = _signingKey.ExportSubjectPublicKeyInfoPem(),
-        ["Licensing:PurchaseUrl"] = "https://example.invalid/buy",
-        ["Licensing:RevalidationInterval"] = "7.00:00:00",
-    }, new LicensingModule());
+    private ServiceProvider Build(string serverUrl) =>
+        TestHost.Build(TestHost.Configuration(serverUrl, _signingKey.ExportSubjectPublicKeyInfoPem()), new LicensingModule());
 
     private static LocalHttpServer RefusingServer() =>
         new((_, _) => (403, """{"error":"invalid_license_key","message":"no such key"}"""));

@@ -31,6 +31,29 @@ public static class TestHost
         public RoutingState Router { get; } = new();
     }
 
+    /// <summary>The configuration sections the modules read, with the licence server at the given address.</summary>
+    public static Dictionary<string, string?> Configuration(string licenseServerUrl = "http://127.0.0.1:9/", string? tokenPublicKeyPem = null) => new()
+    {
+        ["Licensing:ServerBaseUrl"] = licenseServerUrl,
+        ["Licensing:TokenPublicKeyPem"] = tokenPublicKeyPem ?? System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfoPem(),
+        ["Licensing:PurchaseUrl"] = "https://example.invalid/buy",
+        ["Licensing:RevalidationInterval"] = "7.00:00:00",
+    };
+
+    public static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>A stand-in from the repository's stubs/ folder.</summary>
+    public static string Stub(string name)
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "SshTunnelManager.sln")))
+        {
+            directory = directory.Parent!;
+        }
+
+        return Path.Combine(directory.FullName, "stubs", name);
+    }
+
     public static ServiceProvider Build(IDictionary<string, string?> configuration, params IModule[] modules)
     {
         AppPaths.EnsureDirectoriesExist();

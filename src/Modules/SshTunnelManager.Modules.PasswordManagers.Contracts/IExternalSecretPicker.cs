@@ -6,5 +6,5 @@ namespace SshTunnelManager.Modules.PasswordManagers.Contracts;
 /// </summary>
 public interface IExternalSecretPicker
 {
-    Task<ExternalSecretRef> PickAsync(CancellationToken cancellationToken);
+    Task<ExternalSecretRef?> PickAsync(CancellationToken cancellationToken = default);
 }

@@ -22,7 +22,7 @@ public sealed class ExternalSecretPicker(
     readonly MainWindowAccessor _mainWindowAccessor = mainWindowAccessor;
     readonly IPasswordManagerUnlocker _passwordManagerUnlocker = passwordManagerUnlocker;
 
-    public async Task<ExternalSecretRef?> PickAsync(CancellationToken cancellationToken)
+    public async Task<ExternalSecretRef?> PickAsync(CancellationToken cancellationToken = default)
     {
         var owner = _mainWindowAccessor.Current;
         if (owner is null)

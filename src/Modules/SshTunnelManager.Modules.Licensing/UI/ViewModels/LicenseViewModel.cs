@@ -10,7 +10,7 @@ using SshTunnelManager.Shared.UI.Dialogs;
 
 namespace SshTunnelManager.Modules.Licensing.UI.ViewModels;
 
-// Inside the namespace, so that its Subscribe is preferred over System.Reactive's in the global System namespace.
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
 using ReactiveUI.Primitives;
 
 public sealed partial class LicenseViewModel : ViewModelBase, ISettingsSection, IActivatableViewModel

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI.Primitives;
 using Splat;
 using SshTunnelManager.Modules.Licensing.Contracts;
 using SshTunnelManager.Modules.PasswordManagers.Application.Interactors;
@@ -16,6 +15,9 @@ using SshTunnelManager.Modules.PasswordManagers.UI.ConfigEditors;
 using SshTunnelManager.Shared.UI;
 
 namespace SshTunnelManager.Modules.PasswordManagers.UI.ViewModels;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 /// <summary>
 /// Create/edit VM for a password-manager connection configuration. Pass

@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.PasswordManagers.UI.ViewModels;
 
 namespace SshTunnelManager.Modules.PasswordManagers.UI.Views;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 public partial class ConnectionPickerWindow : ReactiveWindow<ConnectionPickerViewModel>
 {

@@ -3,10 +3,12 @@ using System.Reactive;
 using Avalonia.Controls;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.PasswordManagers.UI.ViewModels;
 
 namespace SshTunnelManager.Modules.PasswordManagers.UI.Views;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 /// <summary>
 /// Modal window that lets the user pick an entry from the configured password

@@ -13,7 +13,7 @@ using System.Linq;
 
 namespace SshTunnelManager.Modules.Settings.UI.ViewModels;
 
-// Inside the namespace, so that its Subscribe is preferred over System.Reactive's in the global System namespace.
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
 using ReactiveUI.Primitives;
 
 public partial class SettingsViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
