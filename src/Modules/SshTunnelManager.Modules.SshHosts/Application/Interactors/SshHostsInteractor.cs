@@ -45,13 +45,13 @@ public class SshHostsInteractor : ISshHostCatalog
     }
 
     /// <summary>Looks up the SSH host in the repository.</summary>
-    public Task<SshHost?> GetByIdAsync(SshHostId id, CancellationToken cancellationToken)
+    public Task<SshHost?> GetByIdAsync(SshHostId id, CancellationToken cancellationToken = default)
     {
         return _sshHostRepository.GetByIdAsync(id, cancellationToken);
     }
 
     /// <summary>Returns the secret of the SSH host (its password, or the passphrase of its key).</summary>
-    public Task<string?> GetSecretAsync(SshHostId id, CancellationToken cancellationToken)
+    public Task<string?> GetSecretAsync(SshHostId id, CancellationToken cancellationToken = default)
     {
         return _secretStore.GetAsync(SecretKey(id), cancellationToken);
     }
@@ -63,7 +63,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     rejected on saving (spec FEAT-11, sprint 06). Case of a new host: all of them.
     /// </summary>
     public async Task<IReadOnlyList<SshHost>> GetProxyJumpCandidatesAsync(SshHostId? editedId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var all = await GetAllAsync(cancellationToken);
         if (editedId is not { } id)
@@ -117,7 +117,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     one more can be added. It is the message of <see cref="LicenseLimitReachedException"/>
     ///     (spec FEAT-13).
     /// </summary>
-    public async Task<string?> GetLimitReachedMessageAsync(CancellationToken cancellationToken)
+    public async Task<string?> GetLimitReachedMessageAsync(CancellationToken cancellationToken = default)
     {
         var limitUsage = await GetLimitUsageAsync(cancellationToken);
 
@@ -136,7 +136,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     <see cref="LicenseLimitReachedException"/> when adding a host past the license limit
     ///     (spec FEAT-13).
     /// </summary>
-    public async Task<SshHost> SaveAsync(SshHostDraft draft, CancellationToken cancellationToken)
+    public async Task<SshHost> SaveAsync(SshHostDraft draft, CancellationToken cancellationToken = default)
     {
         if (draft.Id is null && await GetLimitReachedMessageAsync(cancellationToken) is { } limitMessage)
         {
@@ -169,7 +169,7 @@ public class SshHostsInteractor : ISshHostCatalog
             Port = draft.Port,
             User = draft.User,
             AuthMethod = draft.AuthMethod,
-            PrivateKeyPath = draft.AuthMethod == SshHostAuthMethod.Key ? draft.PrivateKeyPath : null,
+            PrivateKeyPath = draft.AuthMethod == SshHostAuthMethod.PrivateKey ? draft.PrivateKeyPath : null,
             LinkedSecretRef = draft.LinkedSecretRef,
             ProxyJumpId = draft.ProxyJumpId
         };
@@ -183,7 +183,7 @@ public class SshHostsInteractor : ISshHostCatalog
             await _sshHostRepository.UpdateAsync(sshHost, cancellationToken);
         }
 
-        var plainSecret = draft.AuthMethod == SshHostAuthMethod.Key
+        var plainSecret = draft.AuthMethod == SshHostAuthMethod.PrivateKey
             ? draft.PlainPrivateKeyPassphrase
             : draft.PlainPassword;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Linq.Expressions;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.SshHosts.Application.Interactors;
 using SshTunnelManager.Modules.SshHosts.Application.DTO;
@@ -11,10 +10,13 @@ using SshTunnelManager.Shared.UI;
 
 namespace SshTunnelManager.Modules.SshHosts.UI.ViewModels;
 
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
+
 /// <summary>
 /// Edit screen for an SSH host profile.
 /// </summary>
-public class SshHostEditViewModel : ViewModelBase, IRoutableViewModel
+public class SshHostEditViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
 {
     private readonly SshHostId? _sshHostId;
     private readonly SshHostsInteractor _sshHostsInteractor;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.SshHosts.Application.Interactors;
 using SshTunnelManager.Modules.SshHosts.Contracts;
@@ -12,6 +11,9 @@ using SshTunnelManager.Shared.UI;
 using SshTunnelManager.Shared.UI.Dialogs;
 
 namespace SshTunnelManager.Modules.SshHosts.UI.ViewModels;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 public sealed class SshHostsViewModel: ViewModelBase, IRoutableViewModel, IActivatableViewModel
 {
