@@ -51,6 +51,10 @@ public class App : Application
         }
 
         SetUpTray(Services, Services.GetServices<IModule>());
+        foreach (var module in Services.GetServices<IModule>())
+        {
+            _ = module.OnStartedAsync(Services);
+        }
 
         base.OnFrameworkInitializationCompleted();
     }

@@ -1,4 +1,8 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using ReactiveUI.Avalonia;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
@@ -24,6 +28,31 @@ public static class TestHost
     {
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+    }
+
+    /// <summary>An Avalonia UI thread whose dispatcher runs all the time, as in the program.</summary>
+    private static readonly Lazy<Task> UiThread = new(() =>
+    {
+        var started = new TaskCompletionSource();
+        new Thread(() =>
+        {
+            HeadlessApp.BuildAvaloniaApp().SetupWithoutStarting();
+            started.SetResult();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true }.Start();
+        return started.Task;
+    });
+
+    public static class HeadlessApp
+    {
+        public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Avalonia.Application>().UseReactiveUI(_ => { }).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Runs the test's body on the Avalonia UI thread and waits for all of it.</summary>
+    public static async Task OnUiThread(Func<Task> body)
+    {
+        await UiThread.Value;
+        await Dispatcher.UIThread.InvokeAsync(body);
     }
 
     public sealed class Screen : IScreen

@@ -9,10 +9,10 @@ public interface IPasswordManagerUnlocker
     Task<bool> TryRunAsync(
         Func<CancellationToken, Task> work,
         UnlockOptions options,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     Task<T?> TryRunAsync<T>(
         Func<CancellationToken, Task<T>> work,
         UnlockOptions options,
-        CancellationToken cancellationToken) where T : class;
+        CancellationToken cancellationToken = default) where T : class;
 }

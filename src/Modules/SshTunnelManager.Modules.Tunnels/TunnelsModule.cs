@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.SshHosts.Contracts;
 using SshTunnelManager.Modules.Tunnels.Application.Abstractions;
 using SshTunnelManager.Modules.Tunnels.Application.Interactors;
@@ -40,4 +41,17 @@ public sealed class TunnelsModule : IModule
 
     public ITrayContributor? GetTrayContributor(IServiceProvider serviceProvider) =>
         new TunnelsTrayContributor(serviceProvider.GetRequiredService<TunnelsInteractor>());
+
+    /// <summary>Starts the tunnels marked "autostart", each the way its Start button does.</summary>
+    public async Task OnStartedAsync(IServiceProvider serviceProvider)
+    {
+        var tunnelsInteractor = serviceProvider.GetRequiredService<TunnelsInteractor>();
+        var passwordManagerUnlocker = serviceProvider.GetRequiredService<IPasswordManagerUnlocker>();
+        foreach (var tunnel in (await tunnelsInteractor.GetAllAsync(CancellationToken.None)).Where(tunnel => tunnel.IsAutostart))
+        {
+            await passwordManagerUnlocker.TryRunAsync(
+                ct => tunnelsInteractor.StartAsync(tunnel.Id, ct),
+                new UnlockOptions(null, "Unlocking...", false, "Error"));
+        }
+    }
 }

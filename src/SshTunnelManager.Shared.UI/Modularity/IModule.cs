@@ -12,4 +12,7 @@ public interface IModule
     IEnumerable<MenuEntry> GetMenuEntries() => [];
 
     ITrayContributor? GetTrayContributor(IServiceProvider serviceProvider) => null;
+
+    /// <summary>Runs once when the program has started, after the main window and the tray are set up.</summary>
+    Task OnStartedAsync(IServiceProvider serviceProvider) => Task.CompletedTask;
 }

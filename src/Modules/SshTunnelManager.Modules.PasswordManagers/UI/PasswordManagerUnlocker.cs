@@ -23,7 +23,7 @@ public sealed class PasswordManagerUnlocker(
     public async Task<bool> TryRunAsync(
         Func<CancellationToken, Task> work,
         UnlockOptions options,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var result = await TryRunAsync<object>(
             async ct => { await work(ct); return true; },
@@ -36,7 +36,7 @@ public sealed class PasswordManagerUnlocker(
     public async Task<T?> TryRunAsync<T>(
         Func<CancellationToken, Task<T>> work,
         UnlockOptions options,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         where T : class
     {
         var showLoading = options.ShowLoadingOnFirstAttempt;

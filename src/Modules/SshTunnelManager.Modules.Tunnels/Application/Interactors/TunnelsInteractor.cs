@@ -57,7 +57,7 @@ public class TunnelsInteractor
     public Task<IReadOnlyList<SshHostSummary>> GetSshHostSummariesAsync(CancellationToken cancellationToken)
         => this._sshHostCatalog.GetSummariesAsync(cancellationToken);
 
-    public async Task<IReadOnlyList<Tunnel>> GetFavoritesAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<Tunnel>> GetFavoritesAsync(CancellationToken cancellationToken = default)
     {
         IReadOnlyList<Tunnel> tunnels = await this.GetAllAsync(cancellationToken);
         return tunnels.Where(tunnel => tunnel.IsFavorite).ToList();
@@ -124,13 +124,13 @@ public class TunnelsInteractor
         return tunnel;
     }
 
-    public async Task DeleteAsync(TunnelId id, CancellationToken cancellationToken)
+    public async Task DeleteAsync(TunnelId id, CancellationToken cancellationToken = default)
     {
         await this._tunnelRepository.DeleteAsync(id, cancellationToken);
         this._tunnelsChanged.OnNext(Unit.Default);
     }
 
-    public async Task StartAsync(TunnelId id, CancellationToken cancellationToken)
+    public async Task StartAsync(TunnelId id, CancellationToken cancellationToken = default)
     {
         Tunnel? tunnel = await this.GetByIdAsync(id, cancellationToken);
         if (tunnel == null)
@@ -154,7 +154,7 @@ public class TunnelsInteractor
         await this._sshTunnelService.StartAsync(tunnel, route, cancellationToken);
     }
 
-    public Task StopAsync(TunnelId id, CancellationToken cancellationToken)
+    public Task StopAsync(TunnelId id, CancellationToken cancellationToken = default)
         => this._sshTunnelService.StopAsync(id, cancellationToken);
 
     public IObservable<TunnelStatusChanged> TunnelStatusChanges { get; }
@@ -172,7 +172,7 @@ public class TunnelsInteractor
             return new TunnelStatusChanged(id, TunnelConnectionStatus.Error, error);
         }
 
-        return new TunnelStatusChanged(id, this.IsTunnelRunning(id) ? TunnelConnectionStatus.Running : TunnelConnectionStatus.Stopped, null);
+        return new TunnelStatusChanged(id, this.IsTunnelRunning(id) ? TunnelConnectionStatus.Connected : TunnelConnectionStatus.Disconnected, null);
     }
 
     private void TrackLastError(TunnelStatusChanged change)

@@ -13,7 +13,7 @@ public static class StatusToColorConverter
     /// </summary>
     private static Color ThemeColor(string key)
     {
-        return Application.Current is { } app
+        return Avalonia.Application.Current is { } app
                && app.TryFindResource(key, out var resource)
                && resource is Color color
                ? color

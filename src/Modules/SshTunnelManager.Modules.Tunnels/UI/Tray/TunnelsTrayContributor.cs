@@ -3,7 +3,6 @@ using System.Reactive;
 using Avalonia.Controls;
 using Avalonia.Media;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.Tunnels.Application.Interactors;
 using SshTunnelManager.Modules.Tunnels.Domain.ValueObjects;
 using SshTunnelManager.Shared.UI;
@@ -12,7 +11,10 @@ using SshTunnelManager.Modules.Tunnels.Domain.Enums;
 
 namespace SshTunnelManager.Modules.Tunnels.UI.Tray;
 
-public class TunnelsTrayContributor : ITrayContributor
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
+
+public class TunnelsTrayContributor : ITrayContributor, IDisposable
 {
     private readonly TunnelsInteractor _tunnelsInteractor;
     private readonly NativeMenuItem _rootNativeMenuItem;

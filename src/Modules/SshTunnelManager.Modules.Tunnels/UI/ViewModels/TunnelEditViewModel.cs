@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.Licensing.Contracts;
 using SshTunnelManager.Modules.SshHosts.Contracts;
 using SshTunnelManager.Modules.Tunnels.Application.DTO;
@@ -13,6 +12,9 @@ using SshTunnelManager.Shared.UI;
 using System.Threading.Tasks;
 
 namespace SshTunnelManager.Modules.Tunnels.UI.ViewModels;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 /// <summary>
 /// Hosts the create/edit form for a single tunnel. The SSH host is picked from
@@ -293,6 +295,13 @@ public class TunnelEditViewModel : ViewModelBase, IRoutableViewModel, IActivatab
 
         HasSshHosts = SshHostOptions.Count > 0;
         AreSshHostsLoaded = true;
+
+        var tunnels = await _tunnelsInteractor.GetAllAsync(CancellationToken.None);
+        AvailableGroups.Clear();
+        foreach (var group in tunnels.Select(tunnel => tunnel.Group).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase))
+        {
+            AvailableGroups.Add(group);
+        }
 
         if (_tunnelId is not { } id)
         {

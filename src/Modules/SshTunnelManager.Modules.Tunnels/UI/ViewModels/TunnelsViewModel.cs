@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.Tunnels.Application.Interactors;
 using SshTunnelManager.Modules.Tunnels.Domain.Entities;
@@ -12,7 +11,10 @@ using SshTunnelManager.Shared.UI.Dialogs;
 
 namespace SshTunnelManager.Modules.Tunnels.UI.ViewModels;
 
-public sealed class TunnelsViewModel : ViewModelBase, IRoutableViewModel
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
+
+public sealed class TunnelsViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
 {
     private readonly TunnelsInteractor _tunnelsInteractor;
     private readonly DialogService _dialogService;

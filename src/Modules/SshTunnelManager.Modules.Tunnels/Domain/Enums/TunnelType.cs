@@ -1,0 +1,8 @@
+namespace SshTunnelManager.Modules.Tunnels.Domain.Enums;
+
+public enum TunnelType
+{
+    Local,
+    Remote,
+    Dynamic,
+}
