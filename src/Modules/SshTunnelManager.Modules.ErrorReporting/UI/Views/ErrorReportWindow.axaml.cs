@@ -2,10 +2,12 @@ using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Media;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
 using SshTunnelManager.Modules.ErrorReporting.UI.ViewModels;
 
 namespace SshTunnelManager.Modules.ErrorReporting.UI.Views;
+
+// Inside the namespace, so that its operators are preferred over System.Reactive's.
+using ReactiveUI.Primitives;
 
 /// <summary>
 /// The crash-reporting dialog: show what is about to be sent, optionally add context,
@@ -13,7 +15,7 @@ namespace SshTunnelManager.Modules.ErrorReporting.UI.Views;
 /// </summary>
 public partial class ErrorReportWindow : ReactiveWindow<ErrorReportViewModel>
 {
-    private ErrorReportWindow()
+    public ErrorReportWindow()
     {
         InitializeComponent();
     }
