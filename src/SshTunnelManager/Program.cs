@@ -97,7 +97,7 @@ public static class Program
 
         foreach (var resourceName in new[] { "appsettings.json", "appsettings.Development.json" })
         {
-            using var stream = assembly.GetManifestResourceStream(resourceName);
+            var stream = assembly.GetManifestResourceStream(resourceName);
             if (stream is not null)
             {
                 builder.AddJsonStream(stream);
