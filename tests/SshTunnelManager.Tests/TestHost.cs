@@ -1,8 +1,9 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
-using ReactiveUI.Avalonia;
+using SshTunnelManager.Host;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
@@ -36,7 +37,7 @@ public static class TestHost
         var started = new TaskCompletionSource();
         new Thread(() =>
         {
-            HeadlessApp.BuildAvaloniaApp().SetupWithoutStarting();
+            HeadlessApp.BuildAvaloniaApp().SetupWithLifetime(new ClassicDesktopStyleApplicationLifetime());
             started.SetResult();
             Dispatcher.UIThread.MainLoop(CancellationToken.None);
         }) { IsBackground = true }.Start();
@@ -45,7 +46,7 @@ public static class TestHost
 
     public static class HeadlessApp
     {
-        public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Avalonia.Application>().UseReactiveUI(_ => { }).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
     /// <summary>Runs the test's body on the Avalonia UI thread and waits for all of it.</summary>
