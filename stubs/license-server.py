@@ -5,9 +5,21 @@ import json
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 
+def read_body(handler):
+    """The request body, whether it comes with a Content-Length or in chunks."""
+    if handler.headers.get("Transfer-Encoding", "").lower() != "chunked":
+        return handler.rfile.read(int(handler.headers.get("Content-Length") or 0))
+    body = b""
+    while (size := int(handler.rfile.readline().split(b";")[0], 16)) > 0:
+        body += handler.rfile.read(size)
+        handler.rfile.readline()
+    handler.rfile.readline()
+    return body
+
+
 class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
-        self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        read_body(self)
         if self.path.rstrip("/").rsplit("/", 1)[-1] in ("activate", "validate", "deactivate"):
             self.answer(403, {"error": "invalid_license_key", "message": "This license key is not valid."})
         else:
