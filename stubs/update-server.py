@@ -1,20 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in for the update server: serves the latest-release manifest from the version and download address it is started with."""
 import argparse
-import json
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+from stub_http import answer
 
 MANIFEST = {}
 
 
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
-        data = json.dumps(MANIFEST).encode()
-        self.send_response(200)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        answer(self, 200, MANIFEST)
 
 
 if __name__ == "__main__":
