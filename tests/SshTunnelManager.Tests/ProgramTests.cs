@@ -12,6 +12,7 @@ using SshTunnelManager.Host.UI.ViewModels;
 using SshTunnelManager.Host.UI.Views;
 using SshTunnelManager.Modules.Licensing.UI.Views;
 using SshTunnelManager.Modules.Settings.UI.ViewModels;
+using SshTunnelManager.Shared.Persistence;
 using SshTunnelManager.Shared.System.Updates;
 using SshTunnelManager.Shared.UI;
 using SshTunnelManager.Shared.UI.Dialogs;
@@ -42,7 +43,6 @@ public sealed class ProgramTests
         Assert.IsType<LicenseView>(new Shared.UI.ViewLocator().Build(settings.Sections.Single()));
         await shell.ToggleSidebarCommand.Execute();
         Assert.True(shell.IsSidebarCollapsed);
-        window.Close();
     });
 
     [Fact]
@@ -52,6 +52,7 @@ public sealed class ProgramTests
         var latest = $"{current.Major + 1}.0.0";
         using var server = new LocalHttpServer((_, _) => (200, $$"""{"version":"{{latest}}","downloadUrl":"https://example.invalid/get"}"""));
         App.Services.GetRequiredService<IConfiguration>()["Updates:ManifestUrl"] = server.Url + "latest.json";
+        File.Delete(AppPaths.SettingsFilePath); // the default settings: check for updates, minimize to tray on close
         var app = (App)Application.Current!;
         var desktop = (IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!;
         app.OnFrameworkInitializationCompleted();

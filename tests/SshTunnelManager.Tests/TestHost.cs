@@ -37,6 +37,9 @@ public static class TestHost
         var started = new TaskCompletionSource();
         new Thread(() =>
         {
+            // The start-up update check runs only in the test that asks for it.
+            Directory.CreateDirectory(AppPaths.AppDataDirectory);
+            File.WriteAllText(AppPaths.SettingsFilePath, """{ "appSettings": { "isAutoCheckForUpdates": false } }""");
             HeadlessApp.BuildAvaloniaApp().SetupWithLifetime(new ClassicDesktopStyleApplicationLifetime());
             started.SetResult();
             Dispatcher.UIThread.MainLoop(CancellationToken.None);
