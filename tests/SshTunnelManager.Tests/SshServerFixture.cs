@@ -11,7 +11,8 @@ namespace SshTunnelManager.Tests;
 public sealed class SshServerFixture : IDisposable
 {
     public const string User = "stmtunnel";
-    public const string Password = "tunnel-pass-42";
+    /// <summary>The password of the "Database server" entry in Data/keepass-argon2id-chacha20.kdbx.</summary>
+    public const string Password = "db-secret-1";
 
     private readonly string _directory = Directory.CreateTempSubdirectory("stm-sshd").FullName;
     private readonly Process _sshd;

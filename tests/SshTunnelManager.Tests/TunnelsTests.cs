@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Threading.Tasks;
+using System.Text.Json;
 using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using SshTunnelManager.Modules.Licensing;
 using SshTunnelManager.Modules.PasswordManagers;
+using SshTunnelManager.Modules.PasswordManagers.Application.Configs;
+using SshTunnelManager.Modules.PasswordManagers.Infrastructure.Providers.KeePass;
 using SshTunnelManager.Modules.SshHosts;
 using SshTunnelManager.Modules.SshHosts.Application.DTO;
 using SshTunnelManager.Modules.SshHosts.Application.Interactors;
@@ -18,6 +21,7 @@ using SshTunnelManager.Modules.Tunnels.Domain.Entities;
 using SshTunnelManager.Modules.Tunnels.Domain.Enums;
 using SshTunnelManager.Modules.Tunnels.UI.Tray;
 using SshTunnelManager.Modules.Tunnels.UI.ViewModels;
+using SshTunnelManager.Shared.UI.Dialogs;
 
 namespace SshTunnelManager.Tests;
 
@@ -186,9 +190,22 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
     }
 
     [Fact]
-    public Task TrayMenuListsFavouritesAndItsItemStartsAndStopsOne() => TestHost.OnUiThread(async () =>
+    public Task TrayMenuListsFavouritesAndStartsOneWhoseSecretIsInKeePass() => TestHost.OnUiThread(async () =>
     {
-        var host = await AddHostAsync("server");
+        var database = TestHost.DataFile("keepass-argon2id-chacha20.kdbx");
+        var keePass = new KeePassSecretProvider();
+        keePass.ProvideCredential(database, "master-pass");
+        var config = JsonSerializer.Serialize(new KeePassConnectionConfig(database));
+        var entry = (await keePass.ListEntriesAsync(config, CancellationToken.None)).Single(e => e.DisplayLabel == "Database server (dbadmin)");
+        var host = await _services.GetRequiredService<SshHostsInteractor>().SaveAsync(new SshHostDraft(
+            null, "server", "127.0.0.1", _sshd.Port, SshServerFixture.User, SshHostAuthMethod.Password, "", "", "",
+            keePass.BuildSecretRef(config, entry, "Vault"), null));
+        var prompts = new List<string>();
+        using var prompt = _services.GetRequiredService<DialogService>().Prompt.RegisterHandler(interaction =>
+        {
+            prompts.Add(interaction.Input.Message);
+            interaction.SetOutput("master-pass");
+        });
         var favourite = await AddTunnelAsync(host.Id, TunnelType.Local, SshServerFixture.FreePort(), _sshd.EchoPort, favorite: true);
         await AddTunnelAsync(host.Id, TunnelType.Local, SshServerFixture.FreePort(), _sshd.EchoPort);
 
@@ -202,6 +219,7 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
         ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
         await TestHost.WaitUntilAsync(() => Task.FromResult(_tunnels.IsTunnelRunning(favourite.Id)));
         await TestHost.WaitUntilAsync(() => Task.FromResult(_tunnels.IsTunnelRunning(favourite.Id) && item.Header is "⏹ Stop Local tunnel"));
+        Assert.Equal([$"Enter the master password for {database}:"], prompts);
 
         ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
         await TestHost.WaitUntilAsync(() => Task.FromResult(!_tunnels.IsTunnelRunning(favourite.Id) && item.Header is "▶ Start Local tunnel"));

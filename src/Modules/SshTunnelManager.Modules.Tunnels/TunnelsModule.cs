@@ -40,7 +40,9 @@ public sealed class TunnelsModule : IModule
     ];
 
     public ITrayContributor? GetTrayContributor(IServiceProvider serviceProvider) =>
-        new TunnelsTrayContributor(serviceProvider.GetRequiredService<TunnelsInteractor>());
+        new TunnelsTrayContributor(
+            serviceProvider.GetRequiredService<TunnelsInteractor>(),
+            serviceProvider.GetRequiredService<IPasswordManagerUnlocker>());
 
     /// <summary>Starts the tunnels marked "autostart", each the way its Start button does.</summary>
     public async Task OnStartedAsync(IServiceProvider serviceProvider)

@@ -3,6 +3,7 @@ using System.Reactive;
 using Avalonia.Controls;
 using Avalonia.Media;
 using ReactiveUI;
+using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.Tunnels.Application.Interactors;
 using SshTunnelManager.Modules.Tunnels.Domain.ValueObjects;
 using SshTunnelManager.Shared.UI;
@@ -17,14 +18,16 @@ using ReactiveUI.Primitives;
 public class TunnelsTrayContributor : ITrayContributor, IDisposable
 {
     private readonly TunnelsInteractor _tunnelsInteractor;
+    private readonly IPasswordManagerUnlocker _passwordManagerUnlocker;
     private readonly NativeMenuItem _rootNativeMenuItem;
     private readonly IDisposable _statusSubscription;
     private readonly IDisposable _tunnelsChangedSubscription;
     private readonly Dictionary<TunnelId, (NativeMenuItem Item, string Name)> _items = new();
 
-    public TunnelsTrayContributor(TunnelsInteractor tunnelsInteractor)
+    public TunnelsTrayContributor(TunnelsInteractor tunnelsInteractor, IPasswordManagerUnlocker passwordManagerUnlocker)
     {
         _tunnelsInteractor = tunnelsInteractor;
+        _passwordManagerUnlocker = passwordManagerUnlocker;
         _rootNativeMenuItem = new NativeMenuItem("Favourite tunnels")
         {
             Menu = new NativeMenu()
@@ -91,7 +94,7 @@ public class TunnelsTrayContributor : ITrayContributor, IDisposable
         if (_tunnelsInteractor.IsTunnelRunning(id))
             await _tunnelsInteractor.StopAsync(id);
         else
-            await _tunnelsInteractor.StartAsync(id);
+            await _passwordManagerUnlocker.TryRunAsync(ct => _tunnelsInteractor.StartAsync(id, ct), new UnlockOptions(null, "Unlocking...", false, "Error"));
     }
 
     private void OnStatusChanged(TunnelStatusChanged change)
