@@ -44,7 +44,8 @@ public class App : Application
             var appBehaviorSettings = Task.Run(() => Services.GetRequiredService<IAppBehaviorSettingsProvider>().GetAsync()).GetAwaiter().GetResult();
             if (appBehaviorSettings.IsStartMinimized)
             {
-                mainWindow.Hide();
+                // The lifetime shows the main window once this method returns; hide it after that.
+                Dispatcher.UIThread.Post(mainWindow.Hide);
             }
             CheckForUpdatesOnStartupAsync(mainWindow, appBehaviorSettings);
             ShowPendingCrashReportAsync(mainWindow, appBehaviorSettings, errorHandler);

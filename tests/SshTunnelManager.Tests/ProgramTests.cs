@@ -81,4 +81,16 @@ public sealed class ProgramTests
         window.Close();
         await TestHost.WaitUntilAsync(() => Task.FromResult(!window.IsVisible));
     });
+
+    [Fact]
+    public Task StartMinimizedStartsHidden() => TestHost.OnUiThread(async () =>
+    {
+        File.WriteAllText(AppPaths.SettingsFilePath, """{ "appSettings": { "isStartMinimized": true, "isAutoCheckForUpdates": false } }""");
+        var app = (App)Application.Current!;
+        app.OnFrameworkInitializationCompleted();
+        var window = ((IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!).MainWindow!;
+        window.Show(); // what the lifetime does when it starts
+
+        await TestHost.WaitUntilAsync(() => Task.FromResult(!window.IsVisible));
+    });
 }
