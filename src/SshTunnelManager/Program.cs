@@ -13,6 +13,7 @@ using SshTunnelManager.Modules.Settings;
 using SshTunnelManager.Modules.SshHosts;
 using SshTunnelManager.Modules.Tunnels;
 using SshTunnelManager.Shared.Modularity;
+using SshTunnelManager.Shared.Persistence;
 using SshTunnelManager.Shared.Security;
 using SshTunnelManager.Shared.System.Autostart;
 using SshTunnelManager.Shared.System.Updates;
@@ -48,6 +49,7 @@ public static class Program
 
         try
         {
+            AppPaths.EnsureDirectoriesExist();
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
         catch (Exception ex)

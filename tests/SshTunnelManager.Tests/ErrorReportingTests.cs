@@ -63,10 +63,10 @@ public sealed class ErrorReportingTests
     [Fact]
     public void RecordedCrashIsHandedBackOnceAtTheNextStart()
     {
+        var services = TestHost.Build(new Dictionary<string, string?> { ["ErrorReporting:ServerUrl"] = "http://127.0.0.1:9/" }, new ErrorReportingModule());
         FatalErrorRecorder.Record(new InvalidOperationException("crashed at start"), "Startup");
 
-        var store = TestHost.Build(new Dictionary<string, string?> { ["ErrorReporting:ServerUrl"] = "http://127.0.0.1:9/" }, new ErrorReportingModule())
-            .GetRequiredService<ICrashReportStore>();
+        var store = services.GetRequiredService<ICrashReportStore>();
         var pending = store.TakePending();
         Assert.Equal(("System.InvalidOperationException", "crashed at start", "Startup"), (pending!.ExceptionType, pending.Message, pending.Source));
         Assert.Null(store.TakePending());

@@ -124,7 +124,7 @@ public sealed class SshHostsTests : IDisposable
         Assert.Equal(["SSH host name is required."], editor.GetErrors(nameof(SshHostEditViewModel.Name)).Cast<string>());
         Assert.Empty(await Interactor.GetAllAsync(CancellationToken.None));
 
-        await SaveAsync("one");
+        await SaveAsync("one", password: ""); // no secret to store: its old one is deleted from the secrets folder
         await SaveAsync("two");
         const string limit = "The free version allows up to 2 SSH hosts. Activate a license to add more.";
         Assert.True((await OpenListAsync()).IsLimitReached);

@@ -89,11 +89,13 @@ public static class TestHost
 
     public static ServiceProvider Build(IDictionary<string, string?> configuration, params IModule[] modules)
     {
-        AppPaths.EnsureDirectoriesExist();
-        foreach (var file in Directory.GetFiles(AppPaths.AppDataDirectory, "*.json"))
+        // Each test starts on a new profile, whose folders Program.Main makes.
+        if (Directory.Exists(AppPaths.AppDataDirectory))
         {
-            File.Delete(file);
+            Directory.Delete(AppPaths.AppDataDirectory, true);
         }
+
+        AppPaths.EnsureDirectoriesExist();
 
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(configuration).Build());
