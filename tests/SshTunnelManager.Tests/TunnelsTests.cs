@@ -105,7 +105,10 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
         Assert.Equal(0, connectReply[1]);
 
         Assert.Equal("socks echo", await SshServerFixture.ExchangeAsync(stream, "socks echo"));
-        await _tunnels.StopAsync(tunnel.Id);
+        await _tunnels.DeleteAsync(tunnel.Id); // a running tunnel is stopped before it is deleted
+        var listener = new TcpListener(IPAddress.Loopback, localPort);
+        listener.Start();
+        listener.Stop();
     }
 
     [Fact]

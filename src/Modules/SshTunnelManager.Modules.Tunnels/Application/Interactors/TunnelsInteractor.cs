@@ -126,6 +126,7 @@ public class TunnelsInteractor
 
     public async Task DeleteAsync(TunnelId id, CancellationToken cancellationToken = default)
     {
+        await this._sshTunnelService.StopAsync(id, cancellationToken);
         await this._tunnelRepository.DeleteAsync(id, cancellationToken);
         this._tunnelsChanged.OnNext(Unit.Default);
     }
