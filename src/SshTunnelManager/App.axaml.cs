@@ -44,8 +44,9 @@ public class App : Application
             var appBehaviorSettings = Task.Run(() => Services.GetRequiredService<IAppBehaviorSettingsProvider>().GetAsync()).GetAwaiter().GetResult();
             if (appBehaviorSettings.IsStartMinimized)
             {
-                // The lifetime shows the main window once this method returns; hide it after that.
-                Dispatcher.UIThread.Post(mainWindow.Hide);
+                // The lifetime shows its main window once this method returns; hand it the window only after that.
+                desktop.MainWindow = null;
+                Dispatcher.UIThread.Post(() => desktop.MainWindow = mainWindow);
             }
             CheckForUpdatesOnStartupAsync(mainWindow, appBehaviorSettings);
             ShowPendingCrashReportAsync(mainWindow, appBehaviorSettings, errorHandler);

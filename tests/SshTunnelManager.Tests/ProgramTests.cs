@@ -85,12 +85,32 @@ public sealed class ProgramTests
     [Fact]
     public Task StartMinimizedStartsHidden() => TestHost.OnUiThread(async () =>
     {
-        File.WriteAllText(AppPaths.SettingsFilePath, """{ "appSettings": { "isStartMinimized": true, "isAutoCheckForUpdates": false } }""");
+        var latest = $"{UpdateCheckService.CurrentVersion.Major + 1}.0.0";
+        using var server = new LocalHttpServer((_, _) => (200, $$"""{"version":"{{latest}}","downloadUrl":"https://example.invalid/get"}"""));
+        App.Services.GetRequiredService<IConfiguration>()["Updates:ManifestUrl"] = server.Url + "latest.json";
+        File.WriteAllText(AppPaths.SettingsFilePath, """{ "appSettings": { "isStartMinimized": true, "isAutoCheckForUpdates": true } }""");
         var app = (App)Application.Current!;
+        var desktop = (IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!;
         app.OnFrameworkInitializationCompleted();
-        var window = ((IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!).MainWindow!;
-        window.Show(); // what the lifetime does when it starts
+        var questions = new List<string>();
+        using var confirm = App.Services.GetRequiredService<DialogService>().Confirm.RegisterHandler(interaction =>
+        {
+            questions.Add(interaction.Input.Title);
+            interaction.SetOutput(false);
+        });
+        var window = App.Services.GetRequiredService<MainWindowAccessor>().Current!;
+        var opened = false;
+        window.Opened += (_, _) => opened = true;
+        desktop.MainWindow?.Show(); // what the lifetime does when it starts
 
-        await TestHost.WaitUntilAsync(() => Task.FromResult(!window.IsVisible));
+        await TestHost.WaitUntilAsync(() => Task.FromResult(server.Requests.Count == 1 && desktop.MainWindow == window));
+        await Task.Delay(300);
+        Assert.Equal((false, false, 0), (opened, window.IsVisible, questions.Count));
+
+        ((INativeMenuItemExporterEventsImplBridge)TrayIcon.GetIcons(app)![0].Menu!.Items[0]).RaiseClicked(); // "Show window"
+        await TestHost.WaitUntilAsync(() => Task.FromResult(questions.Count == 1));
+        Assert.Equal(["Update available"], questions);
+        Assert.True(window.IsVisible);
+        window.Close();
     });
 }
