@@ -32,6 +32,7 @@ public sealed class PasswordManagersTests : IDisposable
     [Theory]
     [InlineData("keepass-argon2id-chacha20.kdbx")]
     [InlineData("keepass-aeskdf-aes.kdbx")]
+    [InlineData("keepassxc-kdbx31.kdbx")]
     public async Task KeePassEntriesNeedTheMasterPasswordAndResolveToTheirPassword(string file)
     {
         var path = TestHost.DataFile(file);
@@ -53,11 +54,18 @@ public sealed class PasswordManagersTests : IDisposable
     }
 
     [Theory]
-    [InlineData("bw-vault.json", "The file is not a KeePass database (.kdbx).")]
-    [InlineData("keepassxc-kdbx31.kdbx", "This KeePass database uses format version 3.x; only KDBX 4 is supported.")]
-    public async Task OtherFormatsGiveAClearMessage(string file, string message)
+    [InlineData("bw-vault.json", null, "The file is not a KeePass database (.kdbx).")]
+    [InlineData("keepassxc-kdbx31.kdbx", 0x00030000u, "This KeePass database uses format version 3.0; only KDBX 3.1 and 4 are supported.")]
+    public async Task OtherFormatsGiveAClearMessage(string file, uint? version, string message)
     {
-        var path = TestHost.DataFile(file);
+        var path = Path.Combine(TestHost.Home, file);
+        var bytes = File.ReadAllBytes(TestHost.DataFile(file));
+        if (version is { } other)
+        {
+            BitConverter.TryWriteBytes(bytes.AsSpan(8), other); // the file's format version, after the two signatures
+        }
+
+        File.WriteAllBytes(path, bytes);
         var id = await AddConnectionAsync(ProviderName.KeePass, new KeePassConnectionConfig(path));
         Catalog.ProvideCredential(ProviderName.KeePass, path, "master-pass");
 

@@ -3,29 +3,35 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 
 namespace SshTunnelManager.Modules.PasswordManagers.Infrastructure.Providers.KeePass;
 
-/// <summary>Thrown when the master password does not open the database (the header's HMAC does not match).</summary>
+/// <summary>
+/// Thrown when the master password does not open the database (KDBX 4: the header's HMAC does not match; KDBX 3.1: the
+/// payload does not decrypt to the header's stream start bytes).
+/// </summary>
 public sealed class KdbxWrongPasswordException() : Exception("The master password is incorrect.");
 
 /// <summary>
-/// Reads a KDBX 4 database (as KeePass 2 and KeePassXC write it) opened with a master password and returns its XML,
+/// Reads a KDBX 3.1 or KDBX 4 database (as KeePass 2 and KeePassXC write it) opened with a master password and returns its XML,
 /// with protected values already decrypted.
 /// </summary>
 public static class KdbxReader
 {
     private const uint Signature1 = 0x9AA2D903;
     private const uint Signature2 = 0xB54BFB67;
+    private const uint Version31 = 0x00030001;
 
     private static readonly Guid AesCipher = new("31c1f2e6-bf71-4350-be58-05216afc5aff");
     private static readonly Guid ChaCha20Cipher = new("d6038a2b-8b6f-4cb5-a524-339a31dbb59a");
     private static readonly Guid AesKdf = new("c9d9f39a-628a-4460-bf74-0d08c18a4fea");
     private static readonly Guid Argon2dKdf = new("ef636ddf-8c29-444b-91f7-a9a403e30a0c");
     private static readonly Guid Argon2idKdf = new("9e298b19-56db-4773-b23d-fc3ec6f0a1e6");
+    private static readonly byte[] Salsa20Iv = [0xE8, 0x30, 0x09, 0x4B, 0x97, 0x20, 0x5D, 0x2A];
 
     public static XDocument Read(byte[] file, string password)
     {
@@ -35,14 +41,58 @@ public static class KdbxReader
             throw new InvalidDataException("The file is not a KeePass database (.kdbx).");
         }
 
-        var majorVersion = reader.ReadUInt32() >> 16;
-        if (majorVersion != 4)
+        var version = reader.ReadUInt32();
+        if (version >> 16 != 4 && version != Version31)
         {
             throw new InvalidDataException(
-                $"This KeePass database uses format version {majorVersion}.x; only KDBX 4 is supported. Save it again with a current KeePass or KeePassXC.");
+                $"This KeePass database uses format version {version >> 16}.{version & 0xFFFF}; only KDBX 3.1 and 4 are supported. Save it again with a current KeePass or KeePassXC.");
         }
 
-        var fields = ReadFields(reader);
+        var fields = ReadFields(reader, version != Version31);
+        var compositeKey = SHA256.HashData(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+        var plain = version == Version31
+            ? ReadKdbx31Payload(file[(int)reader.BaseStream.Position..], fields, compositeKey)
+            : ReadKdbx4Payload(file, reader, fields, compositeKey);
+        if (BinaryPrimitives.ReadUInt32LittleEndian(fields[3]) == 1)
+        {
+            using var gzip = new GZipStream(new MemoryStream(plain), CompressionMode.Decompress);
+            using var decompressed = new MemoryStream();
+            gzip.CopyTo(decompressed);
+            plain = decompressed.ToArray();
+        }
+
+        // KDBX 3.1 names the inner stream in the outer header (ids 10 and 8); KDBX 4 in an inner header (ids 1 and 2).
+        var inner = new BinaryReader(new MemoryStream(plain));
+        var innerFields = version == Version31 ? new Dictionary<byte, byte[]> { [1] = fields[10], [2] = fields[8] } : ReadFields(inner, true);
+        var document = XDocument.Load(inner.BaseStream);
+        UnprotectValues(document, innerFields);
+        return document;
+    }
+
+    private static byte[] ReadKdbx31Payload(byte[] encrypted, Dictionary<byte, byte[]> fields, byte[] compositeKey)
+    {
+        var aesKdf = new Dictionary<string, byte[]> { ["$UUID"] = AesKdf.ToByteArray(bigEndian: true), ["S"] = fields[5], ["R"] = fields[6] };
+        var cipherKey = SHA256.HashData([.. fields[4], .. TransformKey(compositeKey, aesKdf)]);
+        byte[] payload;
+        try
+        {
+            payload = Decrypt(new Guid(fields[2], bigEndian: true), cipherKey, fields[7], encrypted);
+        }
+        catch (CryptographicException)
+        {
+            throw new KdbxWrongPasswordException();
+        }
+
+        if (payload.Length < 32 || !payload.AsSpan(0, 32).SequenceEqual(fields[9]))
+        {
+            throw new KdbxWrongPasswordException();
+        }
+
+        return ReadHashedBlocks(new BinaryReader(new MemoryStream(payload, 32, payload.Length - 32)));
+    }
+
+    private static byte[] ReadKdbx4Payload(byte[] file, BinaryReader reader, Dictionary<byte, byte[]> fields, byte[] compositeKey)
+    {
         var headerLength = (int)reader.BaseStream.Position;
         var headerHash = reader.ReadBytes(32);
         var headerHmac = reader.ReadBytes(32);
@@ -52,7 +102,6 @@ public static class KdbxReader
         }
 
         var masterSeed = fields[4];
-        var compositeKey = SHA256.HashData(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
         var transformedKey = TransformKey(compositeKey, ReadVariantDictionary(fields[11]));
         var hmacKeyBase = SHA512.HashData([.. masterSeed, .. transformedKey, 1]);
         if (!HMACSHA256.HashData(BlockHmacKey(ulong.MaxValue, hmacKeyBase), file.AsSpan(0, headerLength)).AsSpan().SequenceEqual(headerHmac))
@@ -62,29 +111,17 @@ public static class KdbxReader
 
         var encrypted = ReadHmacBlocks(reader, hmacKeyBase);
         var cipherKey = SHA256.HashData([.. masterSeed, .. transformedKey]);
-        var plain = Decrypt(new Guid(fields[2], bigEndian: true), cipherKey, fields[7], encrypted);
-        if (BinaryPrimitives.ReadUInt32LittleEndian(fields[3]) == 1)
-        {
-            using var gzip = new GZipStream(new MemoryStream(plain), CompressionMode.Decompress);
-            using var decompressed = new MemoryStream();
-            gzip.CopyTo(decompressed);
-            plain = decompressed.ToArray();
-        }
-
-        var inner = new BinaryReader(new MemoryStream(plain));
-        var innerFields = ReadFields(inner);
-        var document = XDocument.Load(inner.BaseStream);
-        UnprotectValues(document, innerFields);
-        return document;
+        return Decrypt(new Guid(fields[2], bigEndian: true), cipherKey, fields[7], encrypted);
     }
 
-    private static Dictionary<byte, byte[]> ReadFields(BinaryReader reader)
+    /// <summary>Reads header fields: an id, a size (4 bytes in KDBX 4, 2 in KDBX 3.1) and the data, until id 0.</summary>
+    private static Dictionary<byte, byte[]> ReadFields(BinaryReader reader, bool isKdbx4)
     {
         var fields = new Dictionary<byte, byte[]>();
         while (true)
         {
             var id = reader.ReadByte();
-            var data = reader.ReadBytes(reader.ReadInt32());
+            var data = reader.ReadBytes(isKdbx4 ? reader.ReadInt32() : reader.ReadUInt16());
             if (id == 0)
             {
                 return fields;
@@ -181,6 +218,29 @@ public static class KdbxReader
         }
     }
 
+    /// <summary>KDBX 3.1's hashed block stream: index, SHA-256 of the block, size and data; a zero-size block ends it.</summary>
+    private static byte[] ReadHashedBlocks(BinaryReader reader)
+    {
+        using var payload = new MemoryStream();
+        while (true)
+        {
+            _ = reader.ReadUInt32();
+            var hash = reader.ReadBytes(32);
+            var block = reader.ReadBytes(reader.ReadInt32());
+            if (block.Length == 0)
+            {
+                return payload.ToArray();
+            }
+
+            if (!SHA256.HashData(block).AsSpan().SequenceEqual(hash))
+            {
+                throw new InvalidDataException("The KeePass database is damaged (a block's hash does not match).");
+            }
+
+            payload.Write(block);
+        }
+    }
+
     private static byte[] Decrypt(Guid cipher, byte[] key, byte[] iv, byte[] data)
     {
         if (cipher == AesCipher)
@@ -209,15 +269,24 @@ public static class KdbxReader
 
     private static void UnprotectValues(XDocument document, Dictionary<byte, byte[]> innerFields)
     {
-        if (BinaryPrimitives.ReadUInt32LittleEndian(innerFields[1]) != 3)
+        IStreamCipher engine;
+        switch (BinaryPrimitives.ReadUInt32LittleEndian(innerFields[1]))
         {
-            throw new InvalidDataException("The KeePass database protects its values with an unsupported inner stream (only ChaCha20 is supported).");
+            case 2:
+                engine = new Salsa20Engine();
+                engine.Init(true, new ParametersWithIV(new KeyParameter(SHA256.HashData(innerFields[2])), Salsa20Iv));
+                break;
+            case 3:
+                var streamKey = SHA512.HashData(innerFields[2]);
+                engine = new ChaCha7539Engine();
+                engine.Init(true, new ParametersWithIV(new KeyParameter(streamKey[..32]), streamKey[32..44]));
+                break;
+            default:
+                throw new InvalidDataException("The KeePass database protects its values with an unsupported inner stream (only Salsa20 and ChaCha20 are supported).");
         }
 
-        var streamKey = SHA512.HashData(innerFields[2]);
-        var engine = new ChaCha7539Engine();
-        engine.Init(true, new ParametersWithIV(new KeyParameter(streamKey[..32]), streamKey[32..44]));
-        foreach (var value in document.Descendants("Value").Where(v => (string?)v.Attribute("Protected") == "True"))
+        // In document order, as they were written: in KDBX 3.1 an attachment in Meta may be protected, ahead of the values.
+        foreach (var value in document.Descendants().Where(v => (string?)v.Attribute("Protected") == "True"))
         {
             var protectedBytes = Convert.FromBase64String(value.Value);
             var plainBytes = new byte[protectedBytes.Length];

@@ -7,7 +7,7 @@ using SshTunnelManager.Modules.PasswordManagers.Contracts;
 
 namespace SshTunnelManager.Modules.PasswordManagers.Infrastructure.Providers.KeePass;
 
-/// <summary>Reads entries and passwords from a KDBX 4 file; the master password is held in memory per database.</summary>
+/// <summary>Reads entries and passwords from a KDBX 3.1 or 4 file; the master password is held in memory per database.</summary>
 public sealed class KeePassSecretProvider : IExternalSecretProvider
 {
     private readonly ConcurrentDictionary<string, string> _masterPasswords = new();
