@@ -71,8 +71,7 @@ public static class KdbxReader
 
     private static byte[] ReadKdbx31Payload(byte[] encrypted, Dictionary<byte, byte[]> fields, byte[] compositeKey)
     {
-        var aesKdf = new Dictionary<string, byte[]> { ["$UUID"] = AesKdf.ToByteArray(bigEndian: true), ["S"] = fields[5], ["R"] = fields[6] };
-        var cipherKey = SHA256.HashData([.. fields[4], .. TransformKey(compositeKey, aesKdf)]);
+        var cipherKey = SHA256.HashData([.. fields[4], .. AesTransformKey(compositeKey, fields[5], fields[6])]);
         byte[] payload;
         try
         {
@@ -150,17 +149,7 @@ public static class KdbxReader
         var kdfId = new Guid(kdf["$UUID"], bigEndian: true);
         if (kdfId == AesKdf)
         {
-            using var aes = Aes.Create();
-            aes.Mode = CipherMode.ECB;
-            aes.Padding = PaddingMode.None;
-            using var encryptor = aes.CreateEncryptor(kdf["S"], null);
-            var key = compositeKey.ToArray();
-            for (var round = BinaryPrimitives.ReadUInt64LittleEndian(kdf["R"]); round > 0; round--)
-            {
-                _ = encryptor.TransformBlock(key, 0, key.Length, key, 0);
-            }
-
-            return SHA256.HashData(key);
+            return AesTransformKey(compositeKey, kdf["S"], kdf["R"]);
         }
 
         if (kdfId != Argon2dKdf && kdfId != Argon2idKdf)
@@ -183,6 +172,22 @@ public static class KdbxReader
         var result = new byte[32];
         generator.GenerateBytes(compositeKey, result);
         return result;
+    }
+
+    /// <summary>AES-KDF: the composite key encrypted with the seed for the given number of rounds (8 bytes), then hashed.</summary>
+    private static byte[] AesTransformKey(byte[] compositeKey, byte[] seed, byte[] rounds)
+    {
+        using var aes = Aes.Create();
+        aes.Mode = CipherMode.ECB;
+        aes.Padding = PaddingMode.None;
+        using var encryptor = aes.CreateEncryptor(seed, null);
+        var key = compositeKey.ToArray();
+        for (var round = BinaryPrimitives.ReadUInt64LittleEndian(rounds); round > 0; round--)
+        {
+            _ = encryptor.TransformBlock(key, 0, key.Length, key, 0);
+        }
+
+        return SHA256.HashData(key);
     }
 
     private static byte[] BlockHmacKey(ulong index, byte[] hmacKeyBase)
