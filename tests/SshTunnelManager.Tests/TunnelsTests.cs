@@ -63,6 +63,15 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
         Assert.Equal(TunnelConnectionStatus.Connected, _tunnels.GetTunnelStatus(tunnel.Id).Status);
         Assert.Equal("hello through ssh", await SshServerFixture.EchoThroughAsync(localPort, "hello through ssh"));
         await TestHost.WaitUntilAsync(() => Task.FromResult(_tunnels.GetTunnelTraffic(tunnel.Id) == new TunnelTraffic(17, 17)));
+        using (var halfClosed = new TcpClient())
+        {
+            // Once the client has its answer and closes its side, the echo reads the end of stream and closes too.
+            await halfClosed.ConnectAsync(IPAddress.Loopback, localPort);
+            var stream = halfClosed.GetStream();
+            Assert.Equal("bye", await SshServerFixture.ExchangeAsync(stream, "bye"));
+            halfClosed.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        }
 
         await _tunnels.StopAsync(tunnel.Id);
         Assert.False(_tunnels.IsTunnelRunning(tunnel.Id));
@@ -139,6 +148,23 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
         Assert.Equal("Permission denied (password).", status.ErrorMessage);
         Assert.False(_tunnels.IsTunnelRunning(tunnel.Id));
         Assert.Equal([TunnelConnectionStatus.Connecting, TunnelConnectionStatus.Error], _statuses.Select(s => s.Status));
+    }
+
+    [Fact]
+    public async Task AServerShowingAnotherHostKeyThanTheRecordedOneIsRefused()
+    {
+        var host = await AddHostAsync("server");
+        // Another server's key (the fixture's user key) recorded for the host and port.
+        var otherKey = File.ReadAllText(_sshd.PrivateKeyPath + ".pub").Split(' ');
+        File.WriteAllText(Shared.Persistence.AppPaths.KnownHostsFilePath, $"[127.0.0.1]:{_sshd.Port} {otherKey[0]} {otherKey[1]}\n");
+        var tunnel = await AddTunnelAsync(host.Id, TunnelType.Local, SshServerFixture.FreePort(), _sshd.EchoPort);
+
+        await _tunnels.StartAsync(tunnel.Id);
+
+        var status = _tunnels.GetTunnelStatus(tunnel.Id);
+        Assert.Equal(TunnelConnectionStatus.Error, status.Status);
+        Assert.Equal($"The host key of [127.0.0.1]:{_sshd.Port} is not the one recorded in {Shared.Persistence.AppPaths.KnownHostsFilePath}.", status.ErrorMessage);
+        Assert.False(_tunnels.IsTunnelRunning(tunnel.Id));
     }
 
     [Fact]

@@ -18,6 +18,8 @@ public static class AppPaths
 
     public static string LicenseFilePath => Path.Combine(AppDataDirectory, "license.json");
 
+    public static string KnownHostsFilePath => Path.Combine(AppDataDirectory, "known_hosts");
+
     public static string LogsDirectory => Path.Combine(AppDataDirectory, "logs");
 
     public static string SecretsDirectory => Path.Combine(AppDataDirectory, "secrets");

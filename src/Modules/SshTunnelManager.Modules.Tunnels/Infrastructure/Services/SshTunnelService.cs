@@ -4,6 +4,7 @@ using SshTunnelManager.Modules.Tunnels.Application.DTO;
 using SshTunnelManager.Modules.Tunnels.Domain.Entities;
 using SshTunnelManager.Modules.Tunnels.Domain.Enums;
 using SshTunnelManager.Modules.Tunnels.Domain.ValueObjects;
+using SshTunnelManager.Shared.Persistence;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Reactive.Subjects;
@@ -28,6 +29,8 @@ public class SshTunnelService : ISshTunnelService, IDisposable
     private readonly Subject<TunnelStatusChanged> _statusChanges = new();
 
     private const string LoopbackHost = "127.0.0.1";
+
+    private static readonly Lock KnownHostsLock = new();
 
     public IObservable<TunnelStatusChanged> StatusChanges => _statusChanges;
 
@@ -68,6 +71,7 @@ public class SshTunnelService : ISshTunnelService, IDisposable
                         var (gatewayHost, gatewayPort) = OpenEndpoint(hop.Host, hop.Port, links);
 
                         var link = new SshClient(new ConnectionInfo(gatewayHost, gatewayPort, hop.User, BuildAuthenticationMethods(hop)));
+                        link.HostKeyReceived += (_, e) => EnsureKnownHostKey(hop, e);
                         links.Add(new SshLink(link));
 
                         link.Connect();
@@ -182,6 +186,33 @@ public class SshTunnelService : ISshTunnelService, IDisposable
             IgnoreErrors(() => link.Forward?.Stop());
             IgnoreErrors(() => link.Client.Disconnect());
             IgnoreErrors(() => link.Client.Dispose());
+        }
+    }
+
+    /// <summary>
+    /// Checks the key a hop's server shows against the known hosts file, a line per host and port
+    /// ("[host]:port key-name base64-key"). The first key of a host and port is recorded and trusted;
+    /// from then on only that key is, and any other ends the connection before the credentials are sent.
+    /// </summary>
+    private static void EnsureKnownHostKey(SshHop hop, HostKeyEventArgs hostKey)
+    {
+        var hostPattern = $"[{hop.Host}]:{hop.Port}";
+        var entry = $"{hostPattern} {hostKey.HostKeyName} {Convert.ToBase64String(hostKey.HostKey)}";
+
+        lock (KnownHostsLock)
+        {
+            var known = File.Exists(AppPaths.KnownHostsFilePath)
+                ? File.ReadLines(AppPaths.KnownHostsFilePath).Where(line => line.StartsWith(hostPattern + " ")).ToList()
+                : [];
+
+            if (known.Count == 0)
+            {
+                File.AppendAllLines(AppPaths.KnownHostsFilePath, [entry]);
+            }
+            else if (!known.Contains(entry))
+            {
+                throw new SshConnectionException($"The host key of {hostPattern} is not the one recorded in {AppPaths.KnownHostsFilePath}.");
+            }
         }
     }
 

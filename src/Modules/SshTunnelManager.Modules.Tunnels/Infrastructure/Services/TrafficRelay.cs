@@ -124,6 +124,8 @@ public sealed class TrafficRelay : IDisposable
 
             if (read == 0)
             {
+                // Passes the end of stream on, so that the other side's pump ends too.
+                to.Client.Shutdown(SocketShutdown.Send);
                 break;
             }
 
