@@ -12,7 +12,7 @@ namespace SshTunnelManager.Modules.SshHosts.Application.Interactors;
 ///     CRUD of the SSH hosts. The password stays in the encrypted store: the repository persists the
 ///     host without it, the secret goes through the secret store. Before each deletion every
 ///     module that references a host is consulted: an in-use host is not deleted, but the usages are
-///     reported (spec FEAT-4, sprint 05).
+///     reported.
 /// </summary>
 public class SshHostsInteractor : ISshHostCatalog
 {
@@ -60,7 +60,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     The hosts that can act as the <b>ProxyJump</b> (<c>-J</c>) of a host being edited: all the
     ///     hosts except the edited one and the ones whose own chain is reached through it, because
     ///     picking any of them would form a cycle. Without this filter, the cycle would only be
-    ///     rejected on saving (spec FEAT-11, sprint 06). Case of a new host: all of them.
+    ///     rejected on saving. Case of a new host: all of them.
     /// </summary>
     public async Task<IReadOnlyList<SshHost>> GetProxyJumpCandidatesAsync(SshHostId? editedId,
         CancellationToken cancellationToken = default)
@@ -80,8 +80,7 @@ public class SshHostsInteractor : ISshHostCatalog
 
     /// <summary>
     ///     Those that are using an SSH host, described for the user: an SSH host that has this one as
-    ///     <i>connect via</i>, and the tunnels of the tunnels module. Empty if it can be deleted
-    ///     (spec FEAT-4, sprint 05).
+    ///     <i>connect via</i>, and the tunnels of the tunnels module. Empty if it can be deleted.
     /// </summary>
     public async Task<IReadOnlyList<string>> GetUsagesAsync(SshHostId id, CancellationToken cancellationToken)
     {
@@ -101,7 +100,7 @@ public class SshHostsInteractor : ISshHostCatalog
     }
 
     /// <summary>
-    ///     How many SSH hosts exist against the maximum the current license allows (spec FEAT-13).
+    ///     How many SSH hosts exist against the maximum the current license allows.
     ///     Editing an existing host never adds to the count.
     /// </summary>
     public async Task<LimitUsage> GetLimitUsageAsync(CancellationToken cancellationToken)
@@ -114,8 +113,7 @@ public class SshHostsInteractor : ISshHostCatalog
 
     /// <summary>
     ///     The message telling the license limit is reached for a new SSH host, or <c>null</c> if
-    ///     one more can be added. It is the message of <see cref="LicenseLimitReachedException"/>
-    ///     (spec FEAT-13).
+    ///     one more can be added. It is the message of <see cref="LicenseLimitReachedException"/>.
     /// </summary>
     public async Task<string?> GetLimitReachedMessageAsync(CancellationToken cancellationToken = default)
     {
@@ -130,11 +128,10 @@ public class SshHostsInteractor : ISshHostCatalog
     /// <summary>
     ///     Adds (<see cref="SshHostDraft.Id"/> null) or updates an SSH host. The secret goes to the
     ///     secret store: the password in password mode, or the passphrase of the key in key mode. In
-    ///     binder mode (the host reads it from a <i>password manager</i>, sprint 06) no secret is
+    ///     linked mode (the host reads it from a <i>password manager</i>) no secret is
     ///     stored - the plain one of the draft, if any, is discarded. A draft whose <b>connect via</b>
     ///     host does not exist or that forms a cycle with it is not saved. Throws
-    ///     <see cref="LicenseLimitReachedException"/> when adding a host past the license limit
-    ///     (spec FEAT-13).
+    ///     <see cref="LicenseLimitReachedException"/> when adding a host past the license limit.
     /// </summary>
     public async Task<SshHost> SaveAsync(SshHostDraft draft, CancellationToken cancellationToken = default)
     {
@@ -200,7 +197,7 @@ public class SshHostsInteractor : ISshHostCatalog
     }
 
     /// <summary>
-    ///     Deletes the SSH host and its secret, if nothing is using it (spec FEAT-4, sprint 05). Throws
+    ///     Deletes the SSH host and its secret, if nothing is using it. Throws
     ///     <see cref="InvalidOperationException"/> naming the usages when it is in use - the deletion is
     ///     blocked outright instead of leaving dangling references.
     /// </summary>
@@ -219,7 +216,7 @@ public class SshHostsInteractor : ISshHostCatalog
     }
 
     /// <summary>
-    ///     All the hosts, for the wizard and the editors: name, endpoint and route (spec FEAT-7).
+    ///     All the hosts, for the wizard and the editors: name, endpoint and route.
     ///     Alphabetical, ignoring case.
     /// </summary>
     public async Task<IReadOnlyList<SshHostSummary>> GetSummariesAsync(CancellationToken cancellationToken)
@@ -238,7 +235,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     The route to an SSH host: its chain of <i>ProxyJump</i> hosts, the outermost one first and the
     ///     host itself last, each hop with its password already resolved. Fails when the chain does not
     ///     resolve or forms a cycle, and - for an SSH host whose secret is read from a password manager
-    ///     - when it cannot be read (spec FEAT-7).
+    ///     - when it cannot be read.
     /// </summary>
     public async Task<IReadOnlyList<SshHop>> ResolveRouteAsync(SshHostId id,
         CancellationToken cancellationToken)
@@ -283,7 +280,7 @@ public class SshHostsInteractor : ISshHostCatalog
     ///     resolved right there, and the SSH host itself (<c>bastion → lab-server</c>); a direct SSH host
     ///     gives just its own name. A chain whose host has been deleted
     ///     stops at the last host that the dictionary resolves: at that point the connection fails, but
-    ///     listing a tunnel in the dashboard should not (spec FEAT-7).
+    ///     listing a tunnel in the dashboard should not.
     /// </summary>
     public static string? DescribeRoute(SshHost sshHost,
         IReadOnlyDictionary<SshHostId, SshHost> byId)
@@ -304,7 +301,7 @@ public class SshHostsInteractor : ISshHostCatalog
     }
 
     /// <summary>
-    ///     The secret of an SSH host: read from its <i>password manager</i> in binder mode (sprint 06),
+    ///     The secret of an SSH host: read from its <i>password manager</i> in linked mode,
     ///     or the one of the secret store. A store that cannot hand the secret over - locked, or
     ///     otherwise unavailable - is reported naming the SSH host together with the store's message;
     ///     cancellation and the master-credential exceptions pass through untouched.
