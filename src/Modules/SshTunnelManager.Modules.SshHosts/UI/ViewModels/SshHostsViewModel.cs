@@ -45,11 +45,11 @@ public sealed class SshHostsViewModel: ViewModelBase, IRoutableViewModel, IActiv
     
     public ViewModelActivator Activator { get; } = new();
 
-    private string? _limitUsageMax;
+    private string? _limitUsageText;
     public string? LimitUsageText
     {
-        get => _limitUsageMax;
-        private set => this.RaiseAndSetIfChanged(ref _limitUsageMax, value);
+        get => _limitUsageText;
+        private set => this.RaiseAndSetIfChanged(ref _limitUsageText, value);
     }
     private bool _isLimitReached;
     public bool IsLimitReached

@@ -55,7 +55,7 @@ public class SshTunnelService : ISshTunnelService, IDisposable
 
             var links = new List<SshLink>();
             ForwardedPort? forwardedPort = null;
-            TrafficRelay? remoteRelay = null;
+            TrafficRelay? relay = null;
 
             try
             {
@@ -84,11 +84,11 @@ public class SshTunnelService : ISshTunnelService, IDisposable
 
                 if (tunnel.Type == TunnelType.Remote)
                 {
-                    remoteRelay = new TrafficRelay(LoopbackHost, 0, tunnel.Binding.LocalHost, tunnel.Binding.LocalPort, acceptedSideIsLocal: false);
-                    remoteRelay.Start();
+                    relay = new TrafficRelay(LoopbackHost, 0, tunnel.Binding.LocalHost, tunnel.Binding.LocalPort, acceptedSideIsLocal: false);
+                    relay.Start();
                 }
 
-                forwardedPort = CreateForwardedPort(tunnel, remoteRelay);
+                forwardedPort = CreateForwardedPort(tunnel, relay);
                 links[^1].Client.AddForwardedPort(forwardedPort);
 
                 forwardedPort.Exception += (_, e) =>
@@ -96,15 +96,15 @@ public class SshTunnelService : ISshTunnelService, IDisposable
 
                 forwardedPort.Start();
 
-                if (remoteRelay == null)
+                if (relay == null)
                 {
-                    remoteRelay = new TrafficRelay(tunnel.Binding.LocalHost, tunnel.Binding.LocalPort, LoopbackHost, BoundPort(forwardedPort), acceptedSideIsLocal: true);
-                    remoteRelay.Start();
+                    relay = new TrafficRelay(tunnel.Binding.LocalHost, tunnel.Binding.LocalPort, LoopbackHost, BoundPort(forwardedPort), acceptedSideIsLocal: true);
+                    relay.Start();
                 }
                 
-                if (!_runningTunnels.TryAdd(tunnel.Id, new RunningTunnel(forwardedPort, remoteRelay, links)))
+                if (!_runningTunnels.TryAdd(tunnel.Id, new RunningTunnel(forwardedPort, relay, links)))
                 {
-                    TearDown(remoteRelay, forwardedPort, links);
+                    TearDown(relay, forwardedPort, links);
 
                     _statusChanges.OnNext(new TunnelStatusChanged(tunnel.Id, TunnelConnectionStatus.Error, "Cannot connect to server"));
 
@@ -115,7 +115,7 @@ public class SshTunnelService : ISshTunnelService, IDisposable
             }
             catch (Exception ex)
             {
-                TearDown(remoteRelay, forwardedPort, links);
+                TearDown(relay, forwardedPort, links);
 
                 _statusChanges.OnNext(new TunnelStatusChanged(tunnel.Id, TunnelConnectionStatus.Error, ex.Message));
             }
