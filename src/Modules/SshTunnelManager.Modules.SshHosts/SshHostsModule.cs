@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI.Binding;
 using SshTunnelManager.Modules.SshHosts.Application.Interactors;
 using SshTunnelManager.Modules.SshHosts.Contracts;
 using SshTunnelManager.Modules.SshHosts.Domain.Repositories;
@@ -26,8 +27,8 @@ public sealed class SshHostsModule : IModule
     public void RegisterViews(IServiceCollection services)
     {
         services.AddTransient<SshHostsViewModel>();
-        services.AddTransient<ReactiveUI.Binding.IViewFor<SshHostsViewModel>, SshHostsView>();
-        services.AddTransient<ReactiveUI.Binding.IViewFor<SshHostEditViewModel>, SshHostEditView>();
+        services.AddTransient<IViewFor<SshHostsViewModel>, SshHostsView>();
+        services.AddTransient<IViewFor<SshHostEditViewModel>, SshHostEditView>();
     }
 
     public IEnumerable<MenuEntry> GetMenuEntries()

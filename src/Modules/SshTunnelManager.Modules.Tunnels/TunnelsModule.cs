@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI.Binding;
 using SshTunnelManager.Modules.PasswordManagers.Contracts;
 using SshTunnelManager.Modules.SshHosts.Contracts;
 using SshTunnelManager.Modules.Tunnels.Application.Abstractions;
@@ -30,8 +31,8 @@ public sealed class TunnelsModule : IModule
     public void RegisterViews(IServiceCollection services)
     {
         services.AddTransient<TunnelsViewModel>();
-        services.AddTransient<ReactiveUI.Binding.IViewFor<TunnelsViewModel>, TunnelsView>();
-        services.AddTransient<ReactiveUI.Binding.IViewFor<TunnelEditViewModel>, TunnelEditView>();
+        services.AddTransient<IViewFor<TunnelsViewModel>, TunnelsView>();
+        services.AddTransient<IViewFor<TunnelEditViewModel>, TunnelEditView>();
     }
 
     public IEnumerable<MenuEntry> GetMenuEntries() =>

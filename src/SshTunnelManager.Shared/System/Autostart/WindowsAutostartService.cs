@@ -1,9 +1,10 @@
+using System.Runtime.Versioning;
 using Microsoft.Win32;
 
 namespace SshTunnelManager.Shared.System.Autostart;
 
 /// <summary>Windows: a value under HKCU\Software\Microsoft\Windows\CurrentVersion\Run.</summary>
-[global::System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public sealed class WindowsAutostartService(string executablePath) : IAutostartService
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

@@ -18,8 +18,8 @@ public sealed class UpdateCheckService(IHttpClientFactory httpClientFactory, ICo
 {
     private sealed record ReleaseManifest(string? Version, string? DownloadUrl);
 
-    public static global::System.Version CurrentVersion { get; } =
-        Assembly.GetEntryAssembly()?.GetName().Version ?? new global::System.Version(0, 0);
+    public static Version CurrentVersion { get; } =
+        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
 
     public async Task<UpdateCheckResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default)
     {
@@ -32,7 +32,7 @@ public sealed class UpdateCheckService(IHttpClientFactory httpClientFactory, ICo
 
         using var client = httpClientFactory.CreateClient();
         var manifest = await client.GetFromJsonAsync<ReleaseManifest>(manifestUrl, cancellationToken).ConfigureAwait(false);
-        var isNewer = global::System.Version.TryParse(manifest?.Version, out var latest) && latest > CurrentVersion;
+        var isNewer = Version.TryParse(manifest?.Version, out var latest) && latest > CurrentVersion;
         return new UpdateCheckResult(isNewer, current, manifest?.Version, manifest?.DownloadUrl);
     }
 }

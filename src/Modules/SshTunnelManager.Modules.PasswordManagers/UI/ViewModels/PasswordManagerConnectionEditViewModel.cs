@@ -11,6 +11,7 @@ using SshTunnelManager.Modules.Licensing.Contracts;
 using SshTunnelManager.Modules.PasswordManagers.Application.Interactors;
 using SshTunnelManager.Modules.PasswordManagers.Application.Providers;
 using SshTunnelManager.Modules.PasswordManagers.Contracts;
+using SshTunnelManager.Modules.PasswordManagers.Domain.Entities;
 using SshTunnelManager.Modules.PasswordManagers.UI.ConfigEditors;
 using SshTunnelManager.Shared.UI;
 
@@ -136,7 +137,7 @@ public sealed class PasswordManagerConnectionEditViewModel : ViewModelBase, IRou
             return;
         }
 
-        Domain.Entities.PasswordManagerConnection? connection =
+        PasswordManagerConnection? connection =
             await _interactor.GetByIdAsync(id, CancellationToken.None);
         if (connection is null)
         {

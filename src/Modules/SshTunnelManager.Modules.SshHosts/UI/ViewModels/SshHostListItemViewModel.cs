@@ -9,7 +9,7 @@ namespace SshTunnelManager.Modules.SshHosts.UI.ViewModels;
 public sealed class SshHostListItemViewModel: ViewModelBase
 {
     public SshHostListItemViewModel(SshHostId id, string name, string endpointDisplay, string routeDisplay, string authDisplay,
-        Func<SshHostId, System.Threading.Tasks.Task> onEdit, Func<SshHostId, string, System.Threading.Tasks.Task> onDelete)
+        Func<SshHostId, Task> onEdit, Func<SshHostId, string, Task> onDelete)
     {
         Id = id;
         Name = name;
