@@ -23,8 +23,7 @@ public class AtomicJsonFileStore<T>(string filePath, Func<T> createDefault, Acti
 
             try
             {
-                Stream stream = File.OpenRead(_filePath);
-                await using (stream)
+                await using (var stream = File.OpenRead(_filePath))
                 {
                     return await JsonSerializer.DeserializeAsync<T>(
                         stream,
@@ -54,8 +53,7 @@ public class AtomicJsonFileStore<T>(string filePath, Func<T> createDefault, Acti
             _ = Directory.CreateDirectory(directory!);
             string tempPath = Path.Combine(directory!, $".{Path.GetFileName(_filePath)}.{Guid.NewGuid():N}.tmp");
 
-            Stream stream = File.Create(tempPath);
-            await using (stream)
+            await using (var stream = File.Create(tempPath))
             {
                 await JsonSerializer.SerializeAsync(
                     stream,
