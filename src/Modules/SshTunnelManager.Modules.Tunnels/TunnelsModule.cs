@@ -54,7 +54,7 @@ public sealed class TunnelsModule : IModule
         {
             await passwordManagerUnlocker.TryRunAsync(
                 ct => tunnelsInteractor.StartAsync(tunnel.Id, ct),
-                new UnlockOptions(null, "Unlocking...", false, "Error"));
+                new UnlockOptions(ShowLoadingOnFirstAttempt: false));
         }
     }
 }

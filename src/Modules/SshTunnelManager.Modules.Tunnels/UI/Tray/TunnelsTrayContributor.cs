@@ -94,7 +94,7 @@ public class TunnelsTrayContributor : ITrayContributor, IDisposable
         if (_tunnelsInteractor.IsTunnelRunning(id))
             await _tunnelsInteractor.StopAsync(id);
         else
-            await _passwordManagerUnlocker.TryRunAsync(ct => _tunnelsInteractor.StartAsync(id, ct), new UnlockOptions(null, "Unlocking...", false, "Error"));
+            await _passwordManagerUnlocker.TryRunAsync(ct => _tunnelsInteractor.StartAsync(id, ct), new UnlockOptions(ShowLoadingOnFirstAttempt: false));
     }
 
     private void OnStatusChanged(TunnelStatusChanged change)

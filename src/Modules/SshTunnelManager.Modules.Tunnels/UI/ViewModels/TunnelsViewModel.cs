@@ -125,7 +125,7 @@ public sealed class TunnelsViewModel : ViewModelBase, IRoutableViewModel, IActiv
 
     private Task StartTunnelAsync(TunnelId id)
     {
-        return _passwordManagerUnlocker.TryRunAsync(ct => _tunnelsInteractor.StartAsync(id, ct), new UnlockOptions(null, "Unlocking...", false, "Error"));
+        return _passwordManagerUnlocker.TryRunAsync(ct => _tunnelsInteractor.StartAsync(id, ct), new UnlockOptions(ShowLoadingOnFirstAttempt: false));
     }
 
     private Task StopTunnelAsync(TunnelId id)
