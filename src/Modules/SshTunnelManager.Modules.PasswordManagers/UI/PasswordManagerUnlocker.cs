@@ -45,11 +45,9 @@ public sealed class PasswordManagerUnlocker(
         {
             try
             {
-                var result = showLoading
+                return showLoading
                     ? await _dialogService.RunWithLoadingAsync(options.LoadingMessage, () => work(cancellationToken))
                     : await work(cancellationToken);
-
-                return result;
             }
             catch (MasterCredentialRequiredException ex)
             {
