@@ -81,6 +81,19 @@ public sealed class TunnelsTests : IClassFixture<SshServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task TwoOverlappingStartsLeaveTheTunnelConnected()
+    {
+        var host = await AddHostAsync("server");
+        var tunnel = await AddTunnelAsync(host.Id, TunnelType.Local, SshServerFixture.FreePort(), _sshd.EchoPort);
+
+        await Task.WhenAll(_tunnels.StartAsync(tunnel.Id), _tunnels.StartAsync(tunnel.Id));
+
+        Assert.Equal(TunnelConnectionStatus.Connected, _tunnels.GetTunnelStatus(tunnel.Id).Status);
+        Assert.DoesNotContain(_statuses, s => s.Status == TunnelConnectionStatus.Error);
+        await _tunnels.StopAsync(tunnel.Id);
+    }
+
+    [Fact]
     public async Task RemoteTunnelBringsTheServersPortBackToTheLocalSide()
     {
         var host = await AddHostAsync("server");

@@ -26,6 +26,7 @@ namespace SshTunnelManager.Modules.Tunnels.Infrastructure.Services;
 public class SshTunnelService : ISshTunnelService, IDisposable
 {
     private readonly ConcurrentDictionary<TunnelId, RunningTunnel> _runningTunnels = new();
+    private readonly ConcurrentDictionary<TunnelId, byte> _startingTunnels = new();
     private readonly Subject<TunnelStatusChanged> _statusChanges = new();
 
     private const string LoopbackHost = "127.0.0.1";
@@ -44,8 +45,15 @@ public class SshTunnelService : ISshTunnelService, IDisposable
     {
         return Task.Run(() =>
         {
+            // Another start of this tunnel is still connecting; it reports how that ends.
+            if (!_startingTunnels.TryAdd(tunnel.Id, 0))
+            {
+                return;
+            }
+
             if (_runningTunnels.ContainsKey(tunnel.Id))
             {
+                _startingTunnels.TryRemove(tunnel.Id, out _);
                 _statusChanges.OnNext(new TunnelStatusChanged(tunnel.Id, TunnelConnectionStatus.Connected));
 
                 return;
@@ -118,6 +126,10 @@ public class SshTunnelService : ISshTunnelService, IDisposable
                 TearDown(relay, forwardedPort, links);
 
                 _statusChanges.OnNext(new TunnelStatusChanged(tunnel.Id, TunnelConnectionStatus.Error, ex.Message));
+            }
+            finally
+            {
+                _startingTunnels.TryRemove(tunnel.Id, out _);
             }
         }, cancellationToken);
     }
