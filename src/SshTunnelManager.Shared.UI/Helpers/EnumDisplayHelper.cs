@@ -11,6 +11,8 @@ public static class EnumDisplayHelper
         AuthenticationMethod.Key => "SSH Key",
         AuthenticationMethod.KeyAndPassword => "SSH Key + Password",
         AuthenticationMethod.Agent => "SSH Agent",
+        AuthenticationMethod.LinuxSshAgent => "SSH Agent (Linux)",
+        AuthenticationMethod.WindowsPageant => "Pageant (Windows)",
         _ => "Unknown"
     };
 
