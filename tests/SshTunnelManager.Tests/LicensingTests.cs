@@ -130,4 +130,19 @@ public sealed class LicensingTests
         Assert.True(result.Succeeded);
         Assert.Null(await services.GetRequiredService<ILicenseRepository>().GetAsync(CancellationToken.None));
     }
+
+    [Fact]
+    public async Task DeactivationRefusedForAnotherReasonKeepsTheStoredLicense()
+    {
+        using var server = new LocalHttpServer((_, _) => (429, """{"error":"rate_limited","message":"slow down"}"""));
+        using var services = Build(server.Url);
+        await services.GetRequiredService<ILicenseRepository>().SaveAsync(
+            new StoredLicense { Key = LicenseKey.From("ABCD-1234"), Token = "x.y" }, CancellationToken.None);
+
+        var result = await services.GetRequiredService<LicenseInteractor>().DeactivateAsync(CancellationToken.None);
+
+        Assert.False(result.Succeeded);
+        Assert.Equal("Too many attempts. Try again in a few minutes. The license was not deactivated.", result.ErrorMessage);
+        Assert.NotNull(await services.GetRequiredService<ILicenseRepository>().GetAsync(CancellationToken.None));
+    }
 }

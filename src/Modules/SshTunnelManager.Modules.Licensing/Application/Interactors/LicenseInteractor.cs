@@ -162,8 +162,9 @@ public sealed class LicenseInteractor : ILicenseStatusProvider
             var result = await _serverClient.DeactivateAsync(BuildRequest(license.Key), cancellationToken);
 
             // A rejection such as "machine_not_activated" means the activation is already gone on the server,
-            // so the local copy is removed as well.
-            if (result.Outcome == LicenseServerOutcome.Unreachable)
+            // so the local copy is removed as well. Any other refusal (such as "rate_limited") leaves it counted there.
+            if (result.Outcome == LicenseServerOutcome.Unreachable
+                || result.ErrorCode is not (null or "machine_not_activated" or "invalid_license_key"))
             {
                 return LicenseOperationResult.Failure(
                     DescribeError(result) + " The license was not deactivated.",
