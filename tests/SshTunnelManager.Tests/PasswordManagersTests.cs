@@ -92,6 +92,25 @@ public sealed class PasswordManagersTests : IDisposable
     }
 
     [Fact]
+    public async Task CancellingABitwardenCallEndsTheCli()
+    {
+        var cli = Path.Combine(TestHost.Home, "slow-bw");
+        var pidFile = cli + ".pid";
+        File.WriteAllText(cli, $"#!/bin/sh\necho $$ > {pidFile}\nexec sleep 60\n");
+        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var id = await AddConnectionAsync(ProviderName.Bitwarden, new BitwardenConnectionConfig(cli));
+        Catalog.ProvideCredential(ProviderName.Bitwarden, cli, "bw-master");
+        using var cancellation = new CancellationTokenSource();
+        var listing = Catalog.ListEntriesAsync(id, cancellation.Token);
+        await TestHost.WaitUntilAsync(() => Task.FromResult(File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith('\n')));
+
+        cancellation.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => listing);
+        await TestHost.WaitUntilAsync(() => Task.FromResult(!Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim())));
+    }
+
+    [Fact]
     public async Task UnlockerPromptsAgainAfterAWrongPasswordAndEndsWithTheEntries()
     {
         var path = TestHost.DataFile("keepass-argon2id-chacha20.kdbx");
